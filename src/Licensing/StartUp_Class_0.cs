@@ -438,6 +438,16 @@ namespace FENROTOR.AcaDbXMgd
                 MessageBox.Show(ex.ToString(), this.errorCaption, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
+        [CommandMethod("ACADBDECIMAL")]
+        public void AcaDbDecimal()
+        {
+            if (!ValidCadVersion(25.0))
+            {
+                MessageBox.Show(ca.Strings.h(), ca.Strings.I(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                return;
+            }
+            new DecimalChoice().ShowDialog();
+        }
         /// <summary>
         /// Reads the data-source name and sync flag stored in the drawing. The defaults are
         /// acDbSettings.DataSourceName and 1. Stored layout: item 0 is the name (group code 1) and
