@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using FENROTOR.AcaDbXMgd;
+using Licensing;
 using Xunit;
 using CadApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -71,6 +72,28 @@ namespace AcaDbXMgd.Tests
                     rows.Add(row);
                 }
             return rows;
+        }
+
+        internal DataLinkSyncer Syncer(string dataSource = "AcaDb", int syncFlag = 1)
+        {
+            var syncer = new DataLinkSyncer();
+            syncer.SetDocument(Doc);
+            syncer.SetDataSourceName(dataSource);
+            syncer.SetLanguage(syncFlag);
+            return syncer;
+        }
+
+        /// <summary>Saves the drawing and gives the values of an object's property set as the file
+        /// holds them (property name, value).</summary>
+        protected Dictionary<string, string> SetValues(string handle, string set)
+        {
+            Doc.Save();
+            string[] fields = File.ReadAllLines(DrawingPath).Select(l => l.Split('\t'))
+                .Single(f => f[0] == "pset" && f[1] == handle && f[2] == set);
+            var values = new Dictionary<string, string>();
+            for (int i = 3; i + 1 < fields.Length; i += 2)
+                values[fields[i]] = fields[i + 1];
+            return values;
         }
 
         /// <summary>Runs the action while a timer answers what it opens: a message box is closed

@@ -1,5 +1,4 @@
-using System.Linq;
-using Licensing;
+using System.IO;
 using Xunit;
 
 namespace AcaDbXMgd.Tests
@@ -8,12 +7,8 @@ namespace AcaDbXMgd.Tests
     {
         private bool Register(string dataSource)
         {
-            using (var syncer = new DataLinkSyncer())
-            {
-                syncer.SetDocument(Doc);
-                syncer.SetDataSourceName(dataSource);
+            using (var syncer = Syncer(dataSource))
                 return syncer.RegisterDocument();
-            }
         }
 
         [Fact]
@@ -21,9 +16,21 @@ namespace AcaDbXMgd.Tests
         {
             Assert.True(Register("AcaDb"));
             Assert.False(Register("AcaDb"));
-            var rows = Rows("SELECT DwgName FROM AcaDbDrawings");
-            Assert.Equal(Doc.Name, Assert.Single(rows)[0]);
+            Assert.Equal(Doc.Name, Assert.Single(Rows("SELECT DwgName FROM AcaDbDrawings"))[0]);
             Assert.Contains("already registered", Output.ToString());
+        }
+
+        [Fact]
+        public void MissingOrBrokenDataLinkRegistersNothing()
+        {
+            Assert.False(Register("Missing"));
+            Assert.Contains("\"Missing\" does not exist", Output.ToString());
+            File.WriteAllText(Root + "Data Links/Broken.udl", "[oledb]\r\nProvider=MSDASQL.1\r\n");
+            bool result = true;
+            var messages = WithDialogs(() => result = Register("Broken"));
+            Assert.False(result);
+            Assert.Contains("No ODBC connection", Assert.Single(messages));
+            Assert.Empty(Rows("SELECT DwgName FROM AcaDbDrawings"));
         }
     }
 }
