@@ -115,7 +115,11 @@ namespace AcaDbXMgd.Tests
                     form.Close();
                 }
                 else if (next < steps.Length)
-                    steps[next++](form);
+                {
+                    // Posted, so that the dialogs it opens are answered by later ticks.
+                    Action<Form> step = steps[next++];
+                    form.BeginInvoke((Action)(() => step(form)));
+                }
             };
             timer.Start();
             try
