@@ -97,11 +97,12 @@ namespace AcaDbXMgd.Tests
         }
 
         /// <summary>Runs the action while a timer answers what it opens: a message box is closed
-        /// and its texts are returned; any other form is handed to the next step, which drives it.</summary>
+        /// and its texts are returned; any other form is handed to the next step, which drives it, and
+        /// closed after five seconds when no step is left.</summary>
         protected static List<string> WithDialogs(Action action, params Action<Form>[] steps)
         {
             var messages = new List<string>();
-            int next = 0;
+            int next = 0, idle = 0;
             var timer = new Timer { Interval = 100 };
             timer.Tick += (sender, e) =>
             {
@@ -120,6 +121,8 @@ namespace AcaDbXMgd.Tests
                     Action<Form> step = steps[next++];
                     form.BeginInvoke((Action)(() => step(form)));
                 }
+                else if (++idle > 50)
+                    form.Close();
             };
             timer.Start();
             try
