@@ -6,7 +6,6 @@
 // caller takes its ODBC branch, and commands, readers, adapters and transactions, which need an
 // open connection, throw as ADO.NET does.
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 
@@ -142,13 +141,11 @@ namespace System.Data.OleDb
         }
     }
 
+    /// <summary>Takes the parameters; no command runs, so none is ever bound.</summary>
     public sealed class OleDbParameterCollection
     {
-        private readonly List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
-
         public void AddWithValue(string parameterName, object value)
         {
-            parameters.Add(new KeyValuePair<string, object>(parameterName, value));
         }
     }
 

@@ -54,10 +54,15 @@ namespace AcaDbXMgd.Tests
             Directory.Delete(Root, true);
         }
 
-        protected void Execute(string sql)
+        protected void Execute(string sql, params object[] values)
         {
             using (OdbcConnection connection = AcaDbCommands.GetOcDbConnect(DataLink))
-                new OdbcCommand(sql, connection).ExecuteNonQuery();
+            {
+                var command = new OdbcCommand(sql, connection);
+                foreach (object value in values)
+                    command.Parameters.AddWithValue("p", value);
+                command.ExecuteNonQuery();
+            }
         }
 
         protected List<object[]> Rows(string sql)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using FENROTOR.AcaDbXMgd;
@@ -23,16 +22,9 @@ namespace AcaDbXMgd.Tests
         }
 
         /// <summary>A value row as ODBC writes it: the drawing name with doubled backslashes.</summary>
-        private void InsertRow(string handle, string label, double width, int count, string fire)
-        {
-            using (OdbcConnection connection = AcaDbCommands.GetOcDbConnect(DataLink))
-            {
-                var command = new OdbcCommand("INSERT INTO DoorValues (Handle, DwgName, Label, Width, Count, Fire) VALUES (?, ?, ?, ?, ?, ?)", connection);
-                foreach (object value in new object[] { handle, Doc.Name.Replace("\\", "\\\\"), label, width, count, fire })
-                    command.Parameters.AddWithValue("p", value);
-                command.ExecuteNonQuery();
-            }
-        }
+        private void InsertRow(string handle, string label, double width, int count, string fire) =>
+            Execute("INSERT INTO DoorValues (Handle, DwgName, Label, Width, Count, Fire) VALUES (?, ?, ?, ?, ?, ?)",
+                handle, Doc.Name.Replace("\\", "\\\\"), label, width, count, fire);
 
         private Dictionary<string, object[]> ValueRows() =>
             Rows("SELECT Handle, DwgName, Label, Width, Count, Fire, Area, Material, Scale FROM DoorValues").ToDictionary(r => (string)r[0]);
