@@ -59,6 +59,9 @@ namespace AcaDbXMgd.Tests
             Console.SetIn(new StringReader("\n\n"));
             commands.AcDbSourceCommandLine();
             Assert.Equal(("other", 0), Stored());
+            Console.SetIn(new StringReader(""));
+            commands.AcDbSourceCommandLine();
+            Assert.Equal(("other", 0), Stored());
             Assert.Contains("<other>", Output.ToString());
             Doc.Save();
             Assert.Single(File.ReadAllLines(DrawingPath), l => l.StartsWith("xrecord"));

@@ -60,5 +60,20 @@ namespace AcaDbXMgd.Tests
             }
             Assert.Equal("", Output.ToString());
         }
+
+        [Fact]
+        public void VersionIsReadAlikeInACommaLocale()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.True(AcaDbCommands.ValidCadVersion(25.0));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
     }
 }

@@ -49,6 +49,18 @@ namespace AcaDbXMgd.Tests
         }
 
         [Fact]
+        public void APropertyWithoutValueKeepsTheOthersValues()
+        {
+            File.WriteAllText(DrawingPath, File.ReadAllText(DrawingPath).Replace("Count\t1\tFire\tTrue", "Fire\tTrue"));
+            Doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.Open(DrawingPath);
+            Register();
+            InsertRow("2B", "D-201", 1.5, 3, "True");
+            Assert.True(Synchronize(SyncDirection.DBtoDWG));
+            Assert.Equal("D-201", SetValues("2B", "DoorData")["Label"]);
+            Assert.Contains("Property Count: value not set:", Output.ToString());
+        }
+
+        [Fact]
         public void SyncFlagZeroTakesTheBlockReferences()
         {
             Register();
@@ -75,9 +87,11 @@ namespace AcaDbXMgd.Tests
         public void DrawingValuesGoIntoTheDatabaseOnceEach()
         {
             Register();
+            // Other drawings' rows whose texts join to the same string are no duplicates.
+            Execute("INSERT INTO DoorValues (Handle, DwgName) VALUES ('F1', 'd'), ('F', '1d')");
             Assert.True(Synchronize(SyncDirection.DWGtoDB));
             var rows = ValueRows();
-            Assert.Equal(2, rows.Count);
+            Assert.Equal(4, rows.Count);
             Assert.Equal(new object[] { "2B", Doc.Name.Replace("\\", "\\\\"), "D-101", 0.9, 1, "True", 1.89, "Oak", 1.25 }, rows["2B"]);
             Assert.Equal(new object[] { "D-102", 1.2, 2, "False", 2.52, "Oak", 2.0 }, rows["2C"].Skip(2));
             Assert.Equal(DataLink.Replace('/', '\\'), DataLinkSyncer.ActiveDataFile.Replace('/', '\\'));
@@ -87,7 +101,7 @@ namespace AcaDbXMgd.Tests
             Execute("INSERT INTO DoorValues (Handle, DwgName, Label, Width, Count, Fire, Area, Material, Scale) SELECT Handle, DwgName, Label, Width, Count, Fire, Area, Material, Scale FROM DoorValues WHERE Handle = '2B'");
             Assert.True(Synchronize(SyncDirection.DWGtoDB));
             rows = ValueRows();
-            Assert.Equal(2, rows.Count);
+            Assert.Equal(4, rows.Count);
             Assert.Equal("D-111", rows["2B"][2]);
         }
 
@@ -103,6 +117,18 @@ namespace AcaDbXMgd.Tests
             Assert.Equal(1.0, rows["2C"][3]);
             Assert.All(rows.Values, r => Assert.IsType<System.DBNull>(r[4]));
             Assert.Contains("Missing", Assert.Single(messages));
+        }
+
+        [Fact]
+        public void AFailedColumnTypeQueryLeavesNoConnectionForTheNextProperty()
+        {
+            File.WriteAllText(Root + "Data Links/Info.udl", File.ReadAllText(DataLink).Replace("DATABASE=acadb_test;", "DATABASE=information_schema;"));
+            Execute("UPDATE AcaDbMapping SET DataLink = 'Info!DoorValues!Label' WHERE PropertyName = 'Label'");
+            Register();
+            Assert.True(Synchronize(SyncDirection.DWGtoDB));
+            var rows = ValueRows();
+            Assert.Equal(new object[] { System.DBNull.Value, 0.9 }, rows["2B"].Skip(2).Take(2));
+            Assert.Contains("Property set DoorData, property Label: the value could not be written.", Output.ToString());
         }
 
         [Fact]

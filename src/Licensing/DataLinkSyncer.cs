@@ -243,6 +243,7 @@ namespace Licensing
                 }
                 catch (Exception e_)
                 {
+                    result = false;
                     ed.WriteMessage(Strings.csttErr_3() + e_.Message);
                 }
                 finally
@@ -518,14 +519,12 @@ namespace Licensing
 
                                                 else
                                                 {
-                                                    // Reading the current value throws if the property
-                                                    // holds no value, and that exception escapes this
-                                                    // loop.
-                                                    string value = PropSet.GetAt(pdef.Id).ToString();                                        // get the actual value on the running dwg
-
-                                                    
                                                     try
                                                     {
+                                                        // Reading the current value throws if the property
+                                                        // holds no value. The catch below reports it and
+                                                        // skips only this property.
+                                                        string value = PropSet.GetAt(pdef.Id).ToString();                                        // get the actual value on the running dwg
 
                                                         Autodesk.Aec.PropertyData.DataType propType = pdef.DataType;
 
@@ -824,6 +823,7 @@ namespace Licensing
                     if (regKey != null)
                     {
                         char separator = Convert.ToChar(regKey.GetValue(Strings.csttRegDecimalSep()));
+                        regKey.Close();
                         strValue = strValue.Replace('.', separator);
                     }
                 }
@@ -910,11 +910,10 @@ namespace Licensing
                                                 int propIndex = 0;
                                                 ObjectId propertyId = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.PropertyExists(blockObject.Database, strPropName, ref propIndex);
 
-                                                // The scale property is formatted only for the one
-                                                // entity type whose name matches. For other types,
-                                                // strValue keeps its value from the previous
-                                                // property.
-                                                if (pdef.Name == Strings.csttCstScale())
+                                                // The scale property is formatted here only for the
+                                                // one entity type whose name matches. Other types
+                                                // take the general path below.
+                                                if (pdef.Name == Strings.csttCstScale() && entityBlRef.GetType().ToString() == Strings.csttAecTypeName())
                                                 {
                                                     Autodesk.AutoCAD.Runtime.ErrorStatus status = Autodesk.AutoCAD.Runtime.ErrorStatus.OK;
                                                     string strTypeName = Strings.csttAecTypeName();
@@ -1052,9 +1051,10 @@ namespace Licensing
 
                 OleDbCommand oleda_cmd = new OleDbCommand(strMpsr, connection_1, trans);
 
+                OleDbDataReader oleda_rec = null;
                 try
                 {
-                    OleDbDataReader oleda_rec = oleda_cmd.ExecuteReader();
+                    oleda_rec = oleda_cmd.ExecuteReader();
 
                     if (oleda_rec.HasRows)
                     {
@@ -1091,6 +1091,7 @@ namespace Licensing
                 }
                 finally
                 {
+                    oleda_rec?.Close();
                     trans.Rollback(); trans.Dispose();
                     oleda_cmd.Cancel();
                     oleda_cmd.Dispose();
@@ -1134,9 +1135,10 @@ namespace Licensing
 
                 OdbcCommand oleda_cmd = new OdbcCommand(strMpsr, connection_odbc_1, trans);
 
+                OdbcDataReader oleda_rec = null;
                 try
                 {
-                    OdbcDataReader oleda_rec = oleda_cmd.ExecuteReader();
+                    oleda_rec = oleda_cmd.ExecuteReader();
 
                     if (oleda_rec.HasRows)
                     {
@@ -1169,6 +1171,7 @@ namespace Licensing
                 }
                 finally
                 {
+                    oleda_rec?.Close();
                     trans.Rollback(); trans.Dispose();
                     oleda_cmd.Cancel();
                     oleda_cmd.Dispose();
@@ -1442,8 +1445,9 @@ namespace Licensing
                                 // isz holds the set size after the previous row. If adding this
                                 // row's text leaves the size unchanged, the row is a duplicate. It
                                 // is then deleted by the value in its first column. For example,
-                                // rows (1,a,b), (2,a,b) build the keys "ab" and "ab", so row 2 is
-                                // removed.
+                                // rows (1,a,b), (2,a,b) build the same key, so row 2 is removed.
+                                // Each column enters the key with its length (-1 for null), so
+                                // (3,ab,c) and (4,a,bc) stay apart.
                                 for (int i = 0; i < dt1.Rows.Count; i++)
                                 {
                                     String strW = string.Empty;
@@ -1453,7 +1457,8 @@ namespace Licensing
                                         // differ only in that column count as duplicates.
                                         if(LineItem != 0)
                                         {
-                                            strW += dt1.Rows[i][LineItem].ToString();
+                                            object cell = dt1.Rows[i][LineItem];
+                                            strW += (cell is DBNull ? -1 : cell.ToString().Length) + ":" + cell;
                                         }
                                     }
 
@@ -1658,17 +1663,22 @@ namespace Licensing
                     else if (connection_2.Provider == Strings.csttAccess() || connection_2.Provider == Strings.csttAccess125())
                         SqlCmd = Strings.csttsatusselect2() + values[1] + Strings.csttWhereMustI();
                     OleDbCommand AcadCommand = new OleDbCommand(SqlCmd, connection_2);
-                    // The select is executed once here and again by the adapter fill. Only the
-                    // adapter's result is used.
-                    AcadCommand.ExecuteNonQuery();
-                    OleDbDataAdapter AcaAdapter = new OleDbDataAdapter(AcadCommand);
-                    AcaAdapter.Fill(AcaData, Strings.csttsatusreport());
-                    foreach (System.Data.DataColumn HelperFcn in AcaData.Tables[Strings.csttsatusreport()].Columns)
+                    try
                     {
-                        if (HelperFcn.ColumnName == values[2]) result = HelperFcn.DataType.ToString();
+                        // The select is executed once here and again by the adapter fill. Only the
+                        // adapter's result is used.
+                        AcadCommand.ExecuteNonQuery();
+                        OleDbDataAdapter AcaAdapter = new OleDbDataAdapter(AcadCommand);
+                        AcaAdapter.Fill(AcaData, Strings.csttsatusreport());
+                        foreach (System.Data.DataColumn HelperFcn in AcaData.Tables[Strings.csttsatusreport()].Columns)
+                        {
+                            if (HelperFcn.ColumnName == values[2]) result = HelperFcn.DataType.ToString();
+                        }
                     }
-
-                    connection_2.Close();
+                    finally
+                    {
+                        connection_2.Close();
+                    }
                 }
 
 
@@ -1680,14 +1690,20 @@ namespace Licensing
                     }
                     OdbcCommand nCmdos = new OdbcCommand(Strings.csttsatusselectGm() + values[1] + Strings.csttsatusselectMm(),
                         connection_odbc_2);
-                    nCmdos.ExecuteNonQuery();
-                    OdbcDataAdapter nAdaps = new OdbcDataAdapter(nCmdos);
-                    nAdaps.Fill(AcaData, Strings.csttsatusreport());
-                    foreach (System.Data.DataColumn colAS in AcaData.Tables[Strings.csttsatusreport()].Columns)
+                    try
                     {
-                        if (colAS.ColumnName == values[2]) result = colAS.DataType.ToString();
+                        nCmdos.ExecuteNonQuery();
+                        OdbcDataAdapter nAdaps = new OdbcDataAdapter(nCmdos);
+                        nAdaps.Fill(AcaData, Strings.csttsatusreport());
+                        foreach (System.Data.DataColumn colAS in AcaData.Tables[Strings.csttsatusreport()].Columns)
+                        {
+                            if (colAS.ColumnName == values[2]) result = colAS.DataType.ToString();
+                        }
                     }
-                    connection_odbc_2.Close();
+                    finally
+                    {
+                        connection_odbc_2.Close();
+                    }
                 }
 
             }

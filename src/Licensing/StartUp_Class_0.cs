@@ -145,9 +145,10 @@ namespace FENROTOR.AcaDbXMgd
             {
                 double num;
                 // The version variable is read as text and only its first four characters are
-                // parsed. For example "24.1..." gives 24.1, which passes a limit of 25.0, while
-                // "25.1..." gives 25.1 and is refused.
-                if (double.TryParse(systemVariable.ToString().Substring(0, 4), out num) && num <= maxversion)
+                // parsed, with a point as the decimal separator whatever the locale. For example
+                // "24.1..." gives 24.1, which passes a limit of 25.0, while "25.1..." gives 25.1
+                // and is refused.
+                if (double.TryParse(systemVariable.ToString().Substring(0, 4), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out num) && num <= maxversion)
                 {
                     result = true;
                 }
@@ -227,7 +228,7 @@ namespace FENROTOR.AcaDbXMgd
                             syncer.SetDocument(mdiActiveDocument);
                             syncer.SetDataSourceName(strAccessdbname);
                             syncer.SetLanguage(connType);
-                            new Licensing.DataLinkSyncer();
+                            new Licensing.DataLinkSyncer().Dispose();
                             syncer.Synchronize(SyncDirection.DWGtoDB);
                             return;
                         }
@@ -235,10 +236,9 @@ namespace FENROTOR.AcaDbXMgd
                     mdiActiveDocument.Editor.WriteMessage(ca.Strings.J());
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
-                // Any error ends ACADBOUT without a message, unlike ACADBIN, which shows it.
-                return;
+                MessageBox.Show(ex.ToString(), this.errorCaption, MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
         [CommandMethod("ACADBMAKE")]
@@ -321,6 +321,7 @@ namespace FENROTOR.AcaDbXMgd
                         acDbSettings.ShowDialog();
                         text = acDbSettings.SourceName;
                         num = acDbSettings.SyncAecOnly;
+                        acDbSettings.Dispose();
                         DBDictionary dBDictionary = (DBDictionary)blockTable.ExtensionDictionary.GetObject
                             (
                                 OpenMode.ForRead
@@ -391,6 +392,8 @@ namespace FENROTOR.AcaDbXMgd
                         // ends the input.
                         promptStringOptions.DefaultValue = this.GetStoredSettings(out num);
                         promptStringOptions.UseDefaultValue = true;
+                        // On a cancelled or non-OK prompt, text keeps the stored name.
+                        text = promptStringOptions.DefaultValue;
                         PromptResult stringx = editor.GetString(promptStringOptions);
                         if (stringx.Status == PromptStatus.OK)
                         {

@@ -36,8 +36,8 @@ public class DecimalChoice : Form
 			try
 			{
 				oleDbConnection = new OleDbConnection();
-				// Both connections are attempted. OLE DB takes priority, and the ODBC connection
-				// is used only when OLE DB could not open.
+				// OLE DB is tried first, and the ODBC connection is opened and used only when OLE
+				// DB could not open.
 				oleDbConnection.ConnectionString = Strings.R() + DataLinkSyncer.ActiveDataFile;
 				oleDbConnection.Open();
 			}
@@ -45,13 +45,16 @@ public class DecimalChoice : Form
 			{
 				oleDbConnection = null;
 			}
-			try
+			if (oleDbConnection == null)
 			{
-				odbcConnection = AcaDbCommands.GetOcDbConnect(DataLinkSyncer.ActiveDataFile);
-			}
-			catch
-			{
-				odbcConnection = null;
+				try
+				{
+					odbcConnection = AcaDbCommands.GetOcDbConnect(DataLinkSyncer.ActiveDataFile);
+				}
+				catch
+				{
+					odbcConnection = null;
+				}
 			}
 			if (oleDbConnection != null)
 			{
@@ -140,6 +143,10 @@ public class DecimalChoice : Form
 					MessageBox.Show(Strings.aq());
 					Close();
 				}
+			}
+			else
+			{
+				MessageBox.Show(Strings.aA());
 			}
 		}
 	}

@@ -104,6 +104,7 @@ public class acDbSettings : Form
 
 	private void ApplyButton_Click(object sender, EventArgs e)
 	{
+		DbConnection dbConnection = null;
 		try
 		{
 			// The database folder defaults to the roaming root plus a fixed suffix; a folder
@@ -150,7 +151,6 @@ public class acDbSettings : Form
 				MessageBox.Show(Strings.p() + dataSourceTextBox.Text + Strings.q() + text, caption, MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 			DataTable dataTable = new DataTable();
-			DbConnection dbConnection = null;
 			try
 			{
 				// The OLE DB connection is tried first. If it fails to open, the connection is set
@@ -182,9 +182,8 @@ public class acDbSettings : Form
 				oleDbDataAdapter.Fill(dataTable);
 				for (int i = 0; i < dataTable.Rows.Count; i++)
 				{
-					// This tests the row object's string form, not a column value, so rows whose
-					// first column is empty are not skipped here.
-					if (string.IsNullOrEmpty(dataTable.Rows[i].ToString()))
+					// Rows whose first column is empty or null are skipped.
+					if (string.IsNullOrEmpty(dataTable.Rows[i][0].ToString()))
 					{
 						continue;
 					}
@@ -265,7 +264,7 @@ public class acDbSettings : Form
 					odbcDataAdapter.Fill(dataTable);
 					for (int k = 0; k < dataTable.Rows.Count; k++)
 					{
-						if (string.IsNullOrEmpty(dataTable.Rows[k].ToString()))
+						if (string.IsNullOrEmpty(dataTable.Rows[k][0].ToString()))
 						{
 							continue;
 						}
@@ -305,6 +304,7 @@ public class acDbSettings : Form
 		}
 		catch (Exception ex2)
 		{
+			dbConnection?.Close();
 			// Any unexpected failure shows three separate boxes: the message, the stack trace and
 			// the inner exception.
 			MessageBox.Show(Strings.r() + ex2.Message, Strings.S(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
