@@ -913,15 +913,12 @@ namespace Licensing
                                                 // The scale property is formatted here only for the
                                                 // one entity type whose name matches. Other types
                                                 // take the general path below.
-                                                if (pdef.Name == Strings.csttCstScale() && entityBlRef.GetType().ToString() == Strings.csttAecTypeName())
+                                                string strTypeName = Strings.csttAecTypeName();
+                                                if (pdef.Name == Strings.csttCstScale() && entityBlRef.GetType().ToString() == strTypeName)
                                                 {
                                                     Autodesk.AutoCAD.Runtime.ErrorStatus status = Autodesk.AutoCAD.Runtime.ErrorStatus.OK;
-                                                    string strTypeName = Strings.csttAecTypeName();
-                                                    if (entityBlRef.GetType().ToString() == strTypeName)
-                                                    {
-                                                        valueUnit = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.GetPropertyValueUnitExt(blockObject, paths[pathIndex].BlockReferencePath, propertyId, propIndex);
-                                                        strValue = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.FormatValue(pdef.FormatId, valueUnit.UnitType, valueUnit.Value, status).ToString();
-                                                    }
+                                                    valueUnit = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.GetPropertyValueUnitExt(blockObject, paths[pathIndex].BlockReferencePath, propertyId, propIndex);
+                                                    strValue = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.FormatValue(pdef.FormatId, valueUnit.UnitType, valueUnit.Value, status).ToString();
                                                 }
                                                 else
                                                 {
