@@ -1,5 +1,5 @@
 // Stand-in for this project: LoadSharedAssemblies.LoadSharedDlls, the helper the plug-in's
-// StartUp_Class_0.Initialize calls before licensing starts. Written from that caller only:
+// StartUp.Initialize calls before licensing starts. Written from that caller only:
 // it makes the assemblies that lie beside the plug-in resolvable in the given domain.
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 namespace ca
 {
     /// <summary>
-    /// Texts of the start-up class and the commands (StartUp_Class_0.cs).
+    /// Texts of the start-up class and the commands (StartUp.cs).
     /// </summary>
     internal static class Strings
     {

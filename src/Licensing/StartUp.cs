@@ -1,6 +1,6 @@
 using LoadSharedAssemblies;
 
-public class StartUp_Class_0 : Autodesk.AutoCAD.Runtime.IExtensionApplication
+public class StartUp : Autodesk.AutoCAD.Runtime.IExtensionApplication
 {
     void Autodesk.AutoCAD.Runtime.IExtensionApplication.Initialize()
     {
