@@ -56,7 +56,7 @@ namespace AcaDbXMgd.Tests
 
         protected void Execute(string sql, params object[] values)
         {
-            using (OdbcConnection connection = AcaDbCommands.GetOcDbConnect(DataLink))
+            using (OdbcConnection connection = AcaDbCommands.GetOdbcConnection(DataLink))
             {
                 var command = new OdbcCommand(sql, connection);
                 foreach (object value in values)
@@ -68,7 +68,7 @@ namespace AcaDbXMgd.Tests
         protected List<object[]> Rows(string sql)
         {
             var rows = new List<object[]>();
-            using (OdbcConnection connection = AcaDbCommands.GetOcDbConnect(DataLink))
+            using (OdbcConnection connection = AcaDbCommands.GetOdbcConnection(DataLink))
             using (OdbcDataReader reader = new OdbcCommand(sql, connection).ExecuteReader())
                 while (reader.Read())
                 {
@@ -84,7 +84,7 @@ namespace AcaDbXMgd.Tests
             var syncer = new DataLinkSyncer();
             syncer.SetDocument(Doc);
             syncer.SetDataSourceName(dataSource);
-            syncer.SetLanguage(syncFlag);
+            syncer.SetSyncAecOnly(syncFlag);
             return syncer;
         }
 

@@ -46,13 +46,13 @@ namespace Licensing
             DataSourceName = name;
         }
 
-        public void SetLanguage(int mode)
+        public void SetSyncAecOnly(int syncAecOnly)
         {
-            formenu_1 = mode;
+            this.syncAecOnly = syncAecOnly;
         }
 
         private string assemblynamstr1 = Strings.csttAppName();
-        private int formenu_1 = 1;
+        private int syncAecOnly = 1;
         /// <summary>
         /// Each entry holds the property name, then two flag texts compared with the true texts.
         /// find_table rebuilds the list on every call.
@@ -170,7 +170,7 @@ namespace Licensing
                         try
                         {
 
-                            connection_odbc_1 = AcaDbCommands.GetOcDbConnect(strActiveDatafolder);
+                            connection_odbc_1 = AcaDbCommands.GetOdbcConnection(strActiveDatafolder);
                             ed.WriteMessage(Strings.csttvaldd() + connection_odbc_1.DataSource + Strings.csttNamDB() + connection_odbc_1.Database + Strings.csttNamEnter());
                             _connectionKind = ConnectionKind.Odbc;
 
@@ -187,12 +187,12 @@ namespace Licensing
 
                     // Synchronizing requires the drawing to already have a row in the dataset.
                     // RegisterDocument creates that row.
-                    if (Check_tal())                                                            // Check if current dwg is registered in the dataset
+                    if (IsDocumentRegistered())                                                 // Check if current dwg is registered in the dataset
                     {
                         ObjectId[] objids;
                         if (getlistofblocks(out objids))
                         {
-                            if (formenu_1 == 1)
+                            if (syncAecOnly == 1)
                                 ed.WriteMessage(Strings.csttBIdwgfcn() + objids.Length.ToString() + Strings.csttNamEnter());
                             else
                                 ed.WriteMessage(Strings.csttFIdwgfcn() + objids.Length.ToString() + Strings.csttNamEnter());
@@ -205,7 +205,7 @@ namespace Licensing
                             {
                                 // notvalues counts objects without their own property sets, so the
                                 // difference is the number of objects that have their own sets.
-                                if (formenu_1 == 1)
+                                if (syncAecOnly == 1)
                                     ed.WriteMessage(Strings.csttBindwginDD() + (objids.Length - notvalues.Count).ToString() + Strings.csttNamEnter());
                                 else
                                     ed.WriteMessage(Strings.csttFindwginDD() + (objids.Length - notvalues.Count).ToString() + Strings.csttNamEnter());
@@ -222,7 +222,7 @@ namespace Licensing
                                         getPropertyValuesfromDD(ObjectIds);
                                 }
 
-                                if (formenu_1 == 1)
+                                if (syncAecOnly == 1)
                                     ed.WriteMessage(Strings.csttAutoUpd() + notvalues.Count.ToString() + Strings.csttNamEnter());
                                 else
                                     ed.WriteMessage(Strings.csttNoAutoUpd() + notvalues.Count.ToString() + Strings.csttNamEnter());
@@ -231,7 +231,7 @@ namespace Licensing
                         }
                         else
                         {
-                            if (formenu_1 == 1)
+                            if (syncAecOnly == 1)
                                 ed.WriteMessage(Strings.csttNotFoundBI());
                             else
                                 ed.WriteMessage(Strings.csttNotFoundFI());
@@ -275,7 +275,7 @@ namespace Licensing
 
             // Mode 0 selects the other object kind and every other mode selects block references.
             // The same switch chooses the message texts in Synchronize.
-            if (formenu_1 == 0)
+            if (syncAecOnly == 0)
                 filtername = Strings.csttFcnRefNam();                                      // Filtername for the other object kind
 
             // The Body    
@@ -506,7 +506,7 @@ namespace Licensing
                                             // This call returns false only when the data file is
                                             // missing, which ends the loops for this set. add
                                             // false means the read failed.
-                                            cont = Update_demValue(hand.ToString(), prop, out string strPWert, out add);                 // Read the value from the dataset
+                                            cont = ReadValue(hand.ToString(), prop, out string strPWert, out add);                       // Read the value from the dataset
                                             if (cont && add)
                                             {
                                                 // No row matched for this object. This is reported,
@@ -669,7 +669,7 @@ namespace Licensing
                                             strval = Strings.csttType();
                                             try
                                             {
-                                                string strVal = hk_move_file_to_folder(pdef.Name, prop);
+                                                string strVal = GetColumnType(pdef.Name, prop);
                                                 int iOutidy = -1;
                                                 // If no mapping name matches, the index stays -1 and
                                                 // the indexer throws. The catch below then reports
@@ -692,7 +692,7 @@ namespace Licensing
                                                     if (b_1 && b_2)
                                                     {
                                                         strval = propSetDefForEl.GetValue(pdef.Id, dBObjectId, ObjectIds1).ToString();
-                                                        strval = keyw_table(strVal, strval);
+                                                        strval = UseLocalDecimalSeparator(strVal, strval);
                                                     }
 
                                                     else if (!b_1 && b_2 && strVal == Strings.csttFormatdecimlblog())
@@ -716,14 +716,14 @@ namespace Licensing
                                                     else
                                                     {
                                                         strval = propSetDefForEl.GetValue(pdef.Id, dBObjectId, ObjectIds1).ToString();
-                                                        strval = keyw_table(strVal, strval);
+                                                        strval = UseLocalDecimalSeparator(strVal, strval);
                                                     }
                                                     
                                                 }
                                                 else
                                                 {
                                                     string strval_1 = PropSetElem.GetAt(pdef.Id).ToString();
-                                                    strval_1 = keyw_table(strVal, strval_1);
+                                                    strval_1 = UseLocalDecimalSeparator(strVal, strval_1);
                                                     if (b_1 && b_2)
                                                     {
                                                         strval = strval_1;
@@ -755,7 +755,7 @@ namespace Licensing
                                                 
                                                 // A failed write sets add false, and the property is
                                                 // removed from the table for later objects.
-                                                cont = Update_demValue(hand.ToString(), pdef.Name, prop, strval, out add);
+                                                cont = WriteValue(hand.ToString(), pdef.Name, prop, strval, out add);
                                             }
                                             catch
                                             {
@@ -813,7 +813,7 @@ namespace Licensing
         /// international settings. If the key or value is missing, or the conversion fails, the
         /// text is returned unchanged.
         /// </summary>
-        private string keyw_table(string strType, string strValue)                          // Replace the point with the separator read from the user registry
+        private string UseLocalDecimalSeparator(string strType, string strValue)            // Replace the point with the separator read from the user registry
         {
             try
             {
@@ -905,7 +905,7 @@ namespace Licensing
                                             string strPropName = ((Autodesk.Aec.DatabaseServices.DictionaryRecord)psDef).Name + Strings.csttPropSep() + pdef.Name;
                                             if (pdef.Automatic)
                                             {
-                                                string strVal = hk_move_file_to_folder(pdef.Name, values);
+                                                string strVal = GetColumnType(pdef.Name, values);
                                                 PropertyValueUnitPair valueUnit = null;
                                                 int propIndex = 0;
                                                 ObjectId propertyId = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.PropertyExists(blockObject.Database, strPropName, ref propIndex);
@@ -948,7 +948,7 @@ namespace Licensing
                                                     else
                                                     {
                                                         strValue = psDef.GetValue(pdef.Id, objId, ObjectIds1).ToString();
-                                                        strValue = keyw_table(strVal, strValue);
+                                                        strValue = UseLocalDecimalSeparator(strVal, strValue);
                                                     }
                                                 }
                                             }
@@ -959,7 +959,7 @@ namespace Licensing
                                             }
 
                                             
-                                            cont = Update_demValue(propDBEntity.Handle.ToString(), pdef.Name, values, strValue, out loop1);
+                                            cont = WriteValue(propDBEntity.Handle.ToString(), pdef.Name, values, strValue, out loop1);
                                         }
                                         catch
                                         {
@@ -1182,7 +1182,7 @@ namespace Licensing
         /// Returns false only when that file is missing, which tells the caller to stop. Sets add
         /// to false when the query fails.
         /// </summary>
-        private bool Update_demValue(string handle, string[] values, out string strvalue, out bool add)     // read the value from the dataset
+        private bool ReadValue(string handle, string[] values, out string strvalue, out bool add)           // read the value from the dataset
         {
             strvalue = null; bool cont = true; add = true;
             string filename1 = _datalocation + Strings.csttPathSep();
@@ -1260,7 +1260,7 @@ namespace Licensing
                 {
                     // A new ODBC connection is created for every call, and it is closed in the
                     // finally block.
-                    connection_odbc_2 = AcaDbCommands.GetOcDbConnect(filename1);
+                    connection_odbc_2 = AcaDbCommands.GetOdbcConnection(filename1);
 
                     OdbcTransaction trans = connection_odbc_2.BeginTransaction(IsolationLevel.ReadCommitted);
                     String lslhtm = _db.Name;
@@ -1334,7 +1334,7 @@ namespace Licensing
         /// first and falls back to an INSERT. Returns false only when the data file is missing.
         /// found is false when the write throws.
         /// </summary>
-        private bool Update_demValue(string handle, string PropSetName, string[] values, string value, out bool found)
+        private bool WriteValue(string handle, string PropSetName, string[] values, string value, out bool found)
         {
             bool add = true; found = true;
             string filename1 = _datalocation + Strings.csttPathSep();
@@ -1409,7 +1409,7 @@ namespace Licensing
 
                     if (_connectionKind == ConnectionKind.Odbc)
                     {
-                        connection_odbc_2 = AcaDbCommands.GetOcDbConnect(filename1);
+                        connection_odbc_2 = AcaDbCommands.GetOdbcConnection(filename1);
 
                         
                         string SqlCmd_uobc = Strings.csttupdateOdbc() + values[1] + Strings.csttUpdSetOdbc() + values[2] + Strings.csttwhereOdbc();
@@ -1596,7 +1596,7 @@ namespace Licensing
 
                 if (_connectionKind == ConnectionKind.Odbc)
                 {
-                    connection_odbc_2 = AcaDbCommands.GetOcDbConnect(filename1);
+                    connection_odbc_2 = AcaDbCommands.GetOdbcConnection(filename1);
 
                     OdbcTransaction trans = connection_odbc_2.BeginTransaction(IsolationLevel.ReadCommitted);
 
@@ -1637,7 +1637,7 @@ namespace Licensing
         /// Returns the CLR type name of the mapped column, for example "System.Double". This is
         /// used to choose the value format. Returns null if the file or the column is missing.
         /// </summary>
-        private string hk_move_file_to_folder(string PropertyName, string[] values)         // Get the data type of the value column
+        private string GetColumnType(string PropertyName, string[] values)                  // Get the data type of the value column
         {
             String SecondFcnFolder = _datalocation + Strings.csttPathSep();
             string result = null;
@@ -1683,7 +1683,7 @@ namespace Licensing
                 {
                     if (connection_odbc_2.State == ConnectionState.Closed)
                     {
-                        connection_odbc_2 = AcaDbCommands.GetOcDbConnect(SecondFcnFolder);
+                        connection_odbc_2 = AcaDbCommands.GetOdbcConnection(SecondFcnFolder);
                     }
                     OdbcCommand nCmdos = new OdbcCommand(Strings.csttsatusselectGm() + values[1] + Strings.csttsatusselectMm(),
                         connection_odbc_2);
@@ -1711,7 +1711,7 @@ namespace Licensing
         /// True only when the drawing's name is found in the dataset's drawing table. ODBC matches
         /// the name with its path separators replaced.
         /// </summary>
-        private bool Check_tal()
+        private bool IsDocumentRegistered()
         {
             bool result = false;
 
@@ -1821,7 +1821,7 @@ namespace Licensing
                 {
                     try
                     {
-                        connection_odbc_1 = AcaDbCommands.GetOcDbConnect(sinhfu);
+                        connection_odbc_1 = AcaDbCommands.GetOdbcConnection(sinhfu);
                         _connectionKind = ConnectionKind.Odbc;
                     }
                     catch (Exception)

@@ -90,7 +90,7 @@ namespace FENROTOR.AcaDbXMgd
 
     public class AcaDbCommands : IDisposable
     {
-        public static OdbcConnection GetOcDbConnect(string sourceName)
+        public static OdbcConnection GetOdbcConnection(string sourceName)
         {
 
             // The whole file is read. The connection string is everything from the marker onward,
@@ -182,11 +182,11 @@ namespace FENROTOR.AcaDbXMgd
                         using (Licensing.DataLinkSyncer syncer = new Licensing.DataLinkSyncer())
                         {
                             // This initial value is always overwritten by GetStoredSettings.
-                            int connType = 1;
-                            string strAccessdbname = this.GetStoredSettings(out connType);
+                            int syncAecOnly = 1;
+                            string dataSourceName = this.GetStoredSettings(out syncAecOnly);
                             syncer.SetDocument(mdiActiveDocument);
-                            syncer.SetDataSourceName(strAccessdbname);
-                            syncer.SetLanguage(connType);
+                            syncer.SetDataSourceName(dataSourceName);
+                            syncer.SetSyncAecOnly(syncAecOnly);
                             // Database to drawing. ACADBOUT runs the opposite direction with the
                             // same setup.
                             syncer.Synchronize(SyncDirection.DBtoDWG);
@@ -223,11 +223,11 @@ namespace FENROTOR.AcaDbXMgd
                         mdiActiveDocument.Editor.WriteMessage(ca.Strings.i());
                         using (Licensing.DataLinkSyncer syncer = new Licensing.DataLinkSyncer())
                         {
-                            int connType = 1;
-                            string strAccessdbname = this.GetStoredSettings(out connType);
+                            int syncAecOnly = 1;
+                            string dataSourceName = this.GetStoredSettings(out syncAecOnly);
                             syncer.SetDocument(mdiActiveDocument);
-                            syncer.SetDataSourceName(strAccessdbname);
-                            syncer.SetLanguage(connType);
+                            syncer.SetDataSourceName(dataSourceName);
+                            syncer.SetSyncAecOnly(syncAecOnly);
                             new Licensing.DataLinkSyncer().Dispose();
                             syncer.Synchronize(SyncDirection.DWGtoDB);
                             return;
@@ -262,10 +262,10 @@ namespace FENROTOR.AcaDbXMgd
                     {
                         using (Licensing.DataLinkSyncer syncer = new Licensing.DataLinkSyncer())
                         {
-                            int connType = 1;
-                            string strAccessdbname = this.GetStoredSettings(out connType);
+                            int syncAecOnly = 1;
+                            string dataSourceName = this.GetStoredSettings(out syncAecOnly);
                             syncer.SetDocument(mdiActiveDocument);
-                            syncer.SetDataSourceName(strAccessdbname);
+                            syncer.SetDataSourceName(dataSourceName);
                             // Only the document and data-source name are set before registering.
                             // The stored sync flag is read but not passed on.
                             syncer.RegisterDocument();

@@ -49,7 +49,7 @@ public class DecimalChoice : Form
 			{
 				try
 				{
-					odbcConnection = AcaDbCommands.GetOcDbConnect(DataLinkSyncer.ActiveDataFile);
+					odbcConnection = AcaDbCommands.GetOdbcConnection(DataLinkSyncer.ActiveDataFile);
 				}
 				catch
 				{

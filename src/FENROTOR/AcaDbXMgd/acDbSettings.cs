@@ -245,7 +245,7 @@ public class acDbSettings : Form
 				{
 					// The ODBC fallback connects to the same computed path; any exception is
 					// treated as no connection.
-					dbConnection = AcaDbCommands.GetOcDbConnect(text4);
+					dbConnection = AcaDbCommands.GetOdbcConnection(text4);
 					odbcConnection = dbConnection as OdbcConnection;
 				}
 				catch
