@@ -51,7 +51,7 @@ namespace Licensing
             this.syncAecOnly = syncAecOnly;
         }
 
-        private string assemblynamstr1 = Strings.csttAppName();
+        private string appName = Strings.csttAppName();
         private int syncAecOnly = 1;
         /// <summary>
         /// Each entry holds the property name, then two flag texts compared with the true texts.
@@ -63,17 +63,17 @@ namespace Licensing
         private OdbcConnection connection_odbc_1 = new OdbcConnection();
         private OdbcConnection connection_odbc_2 = new OdbcConnection();
         private System.Data.DataTable dataTable = new System.Data.DataTable();
-        private List<string> propertycolumn = new List<string>();
+        private List<string> propertySetNames = new List<string>();
         /// <summary>
         /// Objects that had no property sets of their own. Their count feeds the progress messages.
         /// </summary>
-        private List<ObjectId> notvalues = new List<ObjectId>();
+        private List<ObjectId> objectsWithoutOwnSets = new List<ObjectId>();
         /// <summary>
-        /// Limits the error dialog to the first failure per instance. firstrow does the same for
-        /// missing data files.
+        /// Limits the error dialog to the first failure per instance. firstMissingFile does the same
+        /// for missing data files.
         /// </summary>
-        private bool firstexcpt = true;
-        private bool firstrow = true;
+        private bool firstError = true;
+        private bool firstMissingFile = true;
         /// <summary>
         /// Makes the schema statements in find_table run only once per instance.
         /// </summary>
@@ -92,8 +92,8 @@ namespace Licensing
                 connection_odbc_2.Dispose();
                 dataTable.Clear();
                 dataTable.Dispose();
-                propertycolumn.Clear();
-                notvalues.Clear();
+                propertySetNames.Clear();
+                objectsWithoutOwnSets.Clear();
                 return;
             }
             catch
@@ -203,12 +203,13 @@ namespace Licensing
                             // exchanged.
                             if (dataTable.Rows.Count > 0)
                             {
-                                // notvalues counts objects without their own property sets, so the
-                                // difference is the number of objects that have their own sets.
+                                // objectsWithoutOwnSets counts objects without their own property
+                                // sets, so the difference is the number of objects that have their
+                                // own sets.
                                 if (syncAecOnly == 1)
-                                    ed.WriteMessage(Strings.csttBindwginDD() + (objids.Length - notvalues.Count).ToString() + Strings.csttNamEnter());
+                                    ed.WriteMessage(Strings.csttBindwginDD() + (objids.Length - objectsWithoutOwnSets.Count).ToString() + Strings.csttNamEnter());
                                 else
-                                    ed.WriteMessage(Strings.csttFindwginDD() + (objids.Length - notvalues.Count).ToString() + Strings.csttNamEnter());
+                                    ed.WriteMessage(Strings.csttFindwginDD() + (objids.Length - objectsWithoutOwnSets.Count).ToString() + Strings.csttNamEnter());
 
                                 if (synctype == SyncDirection.DBtoDWG)
                                     UpdatePropertyValues();
@@ -223,9 +224,9 @@ namespace Licensing
                                 }
 
                                 if (syncAecOnly == 1)
-                                    ed.WriteMessage(Strings.csttAutoUpd() + notvalues.Count.ToString() + Strings.csttNamEnter());
+                                    ed.WriteMessage(Strings.csttAutoUpd() + objectsWithoutOwnSets.Count.ToString() + Strings.csttNamEnter());
                                 else
-                                    ed.WriteMessage(Strings.csttNoAutoUpd() + notvalues.Count.ToString() + Strings.csttNamEnter());
+                                    ed.WriteMessage(Strings.csttNoAutoUpd() + objectsWithoutOwnSets.Count.ToString() + Strings.csttNamEnter());
                             }
 
                         }
@@ -309,8 +310,8 @@ namespace Licensing
 
         /// <summary>
         /// Fills dataTable with one (handle, set name) row per property set on each object, and
-        /// propertycolumn with the distinct set names. Objects with no own sets use the sets of
-        /// their block and are counted in notvalues.
+        /// propertySetNames with the distinct set names. Objects with no own sets use the sets of
+        /// their block and are counted in objectsWithoutOwnSets.
         /// </summary>
         private void getListOfPropertyDef(ObjectId[] objId)                                 // Get the list of property 
         {
@@ -353,8 +354,8 @@ namespace Licensing
 
                                     Propset = (PropertySet)psid.GetObject(OpenMode.ForRead, false);     // Get the PropertySet object from Object_id of collection
 
-                                    if (!propertycolumn.Contains(Propset.PropertySetDefinitionName))    // If not exist the list add the name to the List
-                                        propertycolumn.Add(Propset.PropertySetDefinitionName);          // Create the list of PropertySet introduced in the drawing   
+                                    if (!propertySetNames.Contains(Propset.PropertySetDefinitionName))  // If not exist the list add the name to the List
+                                        propertySetNames.Add(Propset.PropertySetDefinitionName);        // Create the list of PropertySet introduced in the drawing   
 
                                     dataTable.Rows.Add(                                                 // Add per each PropertySet row in the dataTable
                                         databaseDBObject.Handle,                                        // Collect the handle of DBObject (unique identifier)    
@@ -370,11 +371,11 @@ namespace Licensing
                                 {
                                     try
                                     {
-                                        notvalues.Add(id);                                  // add list the object with null PropertySet
+                                        objectsWithoutOwnSets.Add(id);                      // add list the object with null PropertySet
 
                                         // The reflected property may not exist on this object. The
                                         // exception is swallowed, and the object stays counted in
-                                        // notvalues.
+                                        // objectsWithoutOwnSets.
                                         var blockId = aecObjtype.GetType().InvokeMember(Strings.csttPropId(),  // if no local PropertySet, read the ones of the inserted block
                     BindingFlags.GetProperty, null, aecObjtype, null);
 
@@ -393,8 +394,8 @@ namespace Licensing
                                                 PropertySetEl.PropertySetDefinition.GetObject(OpenMode.ForRead, false);
 
 
-                                                if (!propertycolumn.Contains(Propset.PropertySetDefinitionName))            // If not exist the list add the name to the List
-                                                    propertycolumn.Add(Propset.PropertySetDefinitionName);                  // Create the list of PropertySet introduced in the drawing   
+                                                if (!propertySetNames.Contains(Propset.PropertySetDefinitionName))          // If not exist the list add the name to the List
+                                                    propertySetNames.Add(Propset.PropertySetDefinitionName);                // Create the list of PropertySet introduced in the drawing   
 
                                                 // The row uses the handle of the placed object, not
                                                 // of the block, so writes are keyed to that object.
@@ -433,7 +434,7 @@ namespace Licensing
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(ex.Message, assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                System.Windows.Forms.MessageBox.Show(ex.Message, appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -449,7 +450,7 @@ namespace Licensing
 
             using (Transaction trans = _db.Database.TransactionManager.StartTransaction())
             {
-                foreach (string strProsetName in propertycolumn)
+                foreach (string strProsetName in propertySetNames)
                 {
                     System.Data.DataRow[] res = dataTable.Select(Strings.csttPrpSetFilter() + strProsetName.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost());
 
@@ -610,7 +611,7 @@ namespace Licensing
 
             using (Transaction trans = _db.Database.TransactionManager.StartTransaction())
             {
-                foreach (string strProsetName in propertycolumn)
+                foreach (string strProsetName in propertySetNames)
                 {
                     System.Data.DataRow[] res = dataTable.Select(Strings.csttPrpSetFilter() + strProsetName.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost());
 
@@ -1232,11 +1233,11 @@ namespace Licensing
                     catch (Exception ex)
                     {
                         add = false;
-                        if (firstexcpt)
+                        if (firstError)
                         {
-                            firstexcpt = false;
+                            firstError = false;
                             System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFrmDD() + values[1] + Strings.csttInTbl() + values[0] + Strings.csttIntoFrm() + values[2] + Strings.csttNoUpdate()
-                                , assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                , appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             _db.Editor.WriteMessage(Strings.csttErr_2() + values[2] + Strings.csttUpdateFL() + ex.Message + Strings.csttNamEnter());
                         }
 
@@ -1290,11 +1291,11 @@ namespace Licensing
                     catch (Exception ex)
                     {
                         add = false;
-                        if (firstexcpt)
+                        if (firstError)
                         {
-                            firstexcpt = false;
+                            firstError = false;
                             System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFrmDD() + values[1] + Strings.csttInTbl() + values[0] + Strings.csttIntoFrm() + values[2] + Strings.csttNoUpdate()
-                                , assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                , appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             _db.Editor.WriteMessage(Strings.csttErr_2() + values[2] + Strings.csttUpdateFL() + ex.Message + Strings.csttNamEnter());
                         }
 
@@ -1318,11 +1319,11 @@ namespace Licensing
                 // cont false makes UpdatePropertyValues break out of the loops for this property
                 // set. The message box appears only on the first missing file.
                 cont = false;
-                if (firstrow)
+                if (firstMissingFile)
                 {
                     System.Windows.Forms.MessageBox.Show(Strings.csttFindValFrmDD2() + values[1] + Strings.csttInTbl2() + values[0] + Strings.csttdonotexist1() + _datalocation,
-                        assemblynamstr1);
-                    firstrow = false;
+                        appName);
+                    firstMissingFile = false;
                 }
             }
 
@@ -1390,10 +1391,10 @@ namespace Licensing
                             // A failed write clears found, so the caller drops this property from
                             // the table. Only the first failure per instance is shown to the user.
                             found = false;
-                            if (firstexcpt)
+                            if (firstError)
                             {
-                                firstexcpt = false;
-                                System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFrmDD() + values[1] + Strings.csttInTbl() + values[0] + Strings.csttIntoFrm() + values[2] + Strings.csttFldVal() + value + Strings.csttInField(), assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                firstError = false;
+                                System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFrmDD() + values[1] + Strings.csttInTbl() + values[0] + Strings.csttIntoFrm() + values[2] + Strings.csttFldVal() + value + Strings.csttInField(), appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 _db.Editor.WriteMessage(Strings.csttErr_4() + values[2] + Strings.csttUpdateFL() + ex.Message + Strings.csttNamEnter());
                             }
                             
@@ -1488,10 +1489,10 @@ namespace Licensing
                         catch (Exception ex)
                         {
                             found = false;
-                            if (firstexcpt)
+                            if (firstError)
                             {
-                                firstexcpt = false;
-                                System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFrmDD() + values[1] + Strings.csttInTbl() + values[0] + Strings.csttIntoFrm() + values[2] + Strings.csttFldVal() + value + Strings.csttInField(), assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                firstError = false;
+                                System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFrmDD() + values[1] + Strings.csttInTbl() + values[0] + Strings.csttIntoFrm() + values[2] + Strings.csttFldVal() + value + Strings.csttInField(), appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 _db.Editor.WriteMessage(Strings.csttErr_4() + values[2] + Strings.csttUpdateFL() + ex.Message + Strings.csttNamEnter());
                             }
 
@@ -1511,11 +1512,11 @@ namespace Licensing
                     // caller remove the property, and the message box appears only once per
                     // instance.
                     add = false;
-                    if (firstrow)
+                    if (firstMissingFile)
                     {
                         System.Windows.Forms.MessageBox.Show(Strings.csttFindVal() + values[1] + Strings.csttInTbl2() + values[0] + Strings.csttdonotexist1() + _datalocation,
-                            assemblynamstr1);
-                        firstrow = false;
+                            appName);
+                        firstMissingFile = false;
                     }
                 }
             }
@@ -1745,7 +1746,7 @@ namespace Licensing
 
                 catch (Exception ex)
                 {
-                    System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFromFile() + DataSourceName + Strings.csttColOf() + _db.Name, assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFromFile() + DataSourceName + Strings.csttColOf() + _db.Name, appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 finally
                 {
@@ -1783,7 +1784,7 @@ namespace Licensing
 
                 catch (Exception ex)
                 {
-                    System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFromFile() + DataSourceName + Strings.csttColOf() + _db.Name, assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFromFile() + DataSourceName + Strings.csttColOf() + _db.Name, appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 finally
                 {
@@ -1831,7 +1832,7 @@ namespace Licensing
                     // exists but did not open is not caught here.
                     if (connection_odbc_1 == null)
                     {
-                        System.Windows.Forms.MessageBox.Show(Strings.csttOdbcFailed(), assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        System.Windows.Forms.MessageBox.Show(Strings.csttOdbcFailed(), appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return false;
                     }
                 }
@@ -1885,7 +1886,7 @@ namespace Licensing
                     }
                     catch (Exception ex)
                     {
-                        System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFromFile() + DataSourceName + Strings.csttColOf() + _db.Name, assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFromFile() + DataSourceName + Strings.csttColOf() + _db.Name, appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     finally
                     {
@@ -1936,7 +1937,7 @@ namespace Licensing
                     }
                     catch (Exception ex)
                     {
-                        System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFromFile() + DataSourceName + Strings.csttColOf() + _db.Name, assemblynamstr1, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        System.Windows.Forms.MessageBox.Show(Strings.csttex_1() + ex.Message + Strings.csttFromFile() + DataSourceName + Strings.csttColOf() + _db.Name, appName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     finally
                     {
@@ -1949,7 +1950,7 @@ namespace Licensing
             }
             else
             {
-                _db.Editor.WriteMessage(Strings.csttselectname() + DataSourceName + Strings.csttMsgExist() + assemblynamstr1 + Strings.csttMsgExist1());
+                _db.Editor.WriteMessage(Strings.csttselectname() + DataSourceName + Strings.csttMsgExist() + appName + Strings.csttMsgExist1());
             }
 
             return result;
