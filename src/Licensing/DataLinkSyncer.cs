@@ -110,9 +110,9 @@ namespace Licensing
         /// </summary>
         public string GetDataFolder()
         {
-            string strfirstFcnFolder = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current.RoamableRootFolder;   // Get the roamable root folder
+            string folder = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current.RoamableRootFolder;              // Get the roamable root folder
 
-            strfirstFcnFolder += Strings.csttNamFolder();
+            folder += Strings.csttNamFolder();
 
             IConfigurationSection acadConfig = null;                                            // Declare  Acad folder config          
             IConfigurationSection mainSection = null;                                           // Declare  Main data pref config (data folder)
@@ -122,9 +122,9 @@ namespace Licensing
                 acadConfig = Autodesk.AutoCAD.ApplicationServices.Core.Application.UserConfigurationManager.OpenCurrentProfile();
                 mainSection = acadConfig.OpenSubsection(Strings.csttNamSubSec());
 
-                string strdataFolder = mainSection.ReadProperty(Strings.csttNamDataFolder(), strfirstFcnFolder).ToString();
+                string strdataFolder = mainSection.ReadProperty(Strings.csttNamDataFolder(), folder).ToString();
 
-                if (Directory.Exists(strdataFolder)) strfirstFcnFolder = strdataFolder;
+                if (Directory.Exists(strdataFolder)) folder = strdataFolder;
             }
             catch (Exception ex)                                                                // Handle Exceptions
             {
@@ -139,19 +139,19 @@ namespace Licensing
                 if (mainSection != null) mainSection.Close();
             }
 
-            return _datalocation = strfirstFcnFolder;                                           // Return data location
+            return _datalocation = folder;                                                      // Return data location
         }
 
         public bool Synchronize(SyncDirection synctype)                                         // Sync metadata with the selected database
         {
             bool result = true;
-            string strActiveDatafolder = GetDataFolder() + Strings.csttPathSep() + DataSourceName + Strings.csttExtMDB();
+            string dataSourceFile = GetDataFolder() + Strings.csttPathSep() + DataSourceName + Strings.csttExtMDB();
             Editor ed = _db.Editor;
             
             ed.WriteMessage(Strings.csttData() + _datalocation + Strings.csttNamEnter());
             ed.WriteMessage(Strings.csttselectddsa() + DataSourceName + Strings.csttSrcDataset());
 
-            if (System.IO.File.Exists(strActiveDatafolder))                                     // Existing selected dataset
+            if (System.IO.File.Exists(dataSourceFile))                                          // Existing selected dataset
             {
                 try
                 {
@@ -160,7 +160,7 @@ namespace Licensing
 
                         // OleDb is tried first and ODBC is used as a fallback. _connectionKind
                         // records which one worked, and every later query branches on it.
-                        connection_1.ConnectionString = Strings.OLEDBPvdr() + strActiveDatafolder;
+                        connection_1.ConnectionString = Strings.OLEDBPvdr() + dataSourceFile;
                         connection_1.Open();
                         ed.WriteMessage(Strings.csttvaldd() + connection_1.DataSource + Strings.csttNamDB() + connection_1.Database + Strings.csttNamEnter());
                         _connectionKind = ConnectionKind.OleDb;
@@ -170,7 +170,7 @@ namespace Licensing
                         try
                         {
 
-                            connection_odbc_1 = AcaDbCommands.GetOdbcConnection(strActiveDatafolder);
+                            connection_odbc_1 = AcaDbCommands.GetOdbcConnection(dataSourceFile);
                             ed.WriteMessage(Strings.csttvaldd() + connection_odbc_1.DataSource + Strings.csttNamDB() + connection_odbc_1.Database + Strings.csttNamEnter());
                             _connectionKind = ConnectionKind.Odbc;
 
@@ -670,8 +670,8 @@ namespace Licensing
                                             strval = Strings.csttType();
                                             try
                                             {
-                                                string strVal = GetColumnType(pdef.Name, prop);
-                                                int iOutidy = -1;
+                                                string columnType = GetColumnType(pdef.Name, prop);
+                                                int mappingIndex = -1;
                                                 // If no mapping name matches, the index stays -1 and
                                                 // the indexer throws. The catch below then reports
                                                 // the property and skips its write.
@@ -679,24 +679,24 @@ namespace Licensing
                                                 {
                                                     if (pdef.Name.ToUpper() == propertyMappings[i][0].ToUpper())
                                                     {
-                                                        iOutidy = i;
+                                                        mappingIndex = i;
                                                         break;
                                                     }
                                                 }
                                                 // Both flags count as true when they equal either of
                                                 // the two accepted true texts.
-                                                bool b_1 = (propertyMappings[iOutidy][1].ToString() == Strings.csttTrue() || propertyMappings[iOutidy][1].ToString() == Strings.csttTrue1());
-                                                bool b_2 = (propertyMappings[iOutidy][2].ToString() == Strings.csttTrue() || propertyMappings[iOutidy][2].ToString() == Strings.csttTrue1());
+                                                bool b_1 = (propertyMappings[mappingIndex][1].ToString() == Strings.csttTrue() || propertyMappings[mappingIndex][1].ToString() == Strings.csttTrue1());
+                                                bool b_2 = (propertyMappings[mappingIndex][2].ToString() == Strings.csttTrue() || propertyMappings[mappingIndex][2].ToString() == Strings.csttTrue1());
                                                 if (pdef.Automatic == true)
                                                 {
                                                     ObjectIdCollection ObjectIds1 = new ObjectIdCollection();
                                                     if (b_1 && b_2)
                                                     {
                                                         strval = propSetDefForEl.GetValue(pdef.Id, dBObjectId, ObjectIds1).ToString();
-                                                        strval = UseLocalDecimalSeparator(strVal, strval);
+                                                        strval = UseLocalDecimalSeparator(columnType, strval);
                                                     }
 
-                                                    else if (!b_1 && b_2 && strVal == Strings.csttFormatdecimlblog())
+                                                    else if (!b_1 && b_2 && columnType == Strings.csttFormatdecimlblog())
                                                     {
                                                         // An automatic value with a decimal part is split
                                                         // into its whole number and a quarter-fraction text.
@@ -707,8 +707,8 @@ namespace Licensing
                                                         {
                                                             double iPrt = Convert.ToDouble(strval_2);
                                                             int nFirstPrt = (int)iPrt;
-                                                            string nFontLastPrt = FormatFraction(iPrt - nFirstPrt);
-                                                            strval = nFirstPrt.ToString() + Strings.csttCellSp() + nFontLastPrt;
+                                                            string fractionText = FormatFraction(iPrt - nFirstPrt);
+                                                            strval = nFirstPrt.ToString() + Strings.csttCellSp() + fractionText;
                                                         }
                                                         else
                                                             strval = strval_2;
@@ -717,19 +717,19 @@ namespace Licensing
                                                     else
                                                     {
                                                         strval = propSetDefForEl.GetValue(pdef.Id, dBObjectId, ObjectIds1).ToString();
-                                                        strval = UseLocalDecimalSeparator(strVal, strval);
+                                                        strval = UseLocalDecimalSeparator(columnType, strval);
                                                     }
                                                     
                                                 }
                                                 else
                                                 {
                                                     string strval_1 = PropSetElem.GetAt(pdef.Id).ToString();
-                                                    strval_1 = UseLocalDecimalSeparator(strVal, strval_1);
+                                                    strval_1 = UseLocalDecimalSeparator(columnType, strval_1);
                                                     if (b_1 && b_2)
                                                     {
                                                         strval = strval_1;
                                                     }
-                                                    else if (!b_1 && b_2 && strVal == Strings.csttFormatdecimlblog())
+                                                    else if (!b_1 && b_2 && columnType == Strings.csttFormatdecimlblog())
                                                     {
                                                         // For a manual value with the decimal format,
                                                         // everything from the first point onward is dropped.
@@ -743,7 +743,7 @@ namespace Licensing
                                                             strval = strval_1;
 
                                                     }
-                                                    else if (strVal.StartsWith(Strings.csttPrefixCstmPropSet()) || strVal.StartsWith(Strings.csttPrefixCstmPropSet1()))
+                                                    else if (columnType.StartsWith(Strings.csttPrefixCstmPropSet()) || columnType.StartsWith(Strings.csttPrefixCstmPropSet1()))
                                                     {
                                                         strval = strval_1;
                                                     }
@@ -906,7 +906,7 @@ namespace Licensing
                                             string strPropName = ((Autodesk.Aec.DatabaseServices.DictionaryRecord)psDef).Name + Strings.csttPropSep() + pdef.Name;
                                             if (pdef.Automatic)
                                             {
-                                                string strVal = GetColumnType(pdef.Name, values);
+                                                string columnType = GetColumnType(pdef.Name, values);
                                                 PropertyValueUnitPair valueUnit = null;
                                                 int propIndex = 0;
                                                 ObjectId propertyId = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.PropertyExists(blockObject.Database, strPropName, ref propIndex);
@@ -925,12 +925,12 @@ namespace Licensing
                                                 {
                                                     Autodesk.AutoCAD.Runtime.ErrorStatus status = Autodesk.AutoCAD.Runtime.ErrorStatus.OK;
                                                     ObjectIdCollection ObjectIds1 = new ObjectIdCollection();
-                                                    int nOutNm = -1;
+                                                    int mappingIndex = -1;
                                                     for (int i = 0; i < propertyMappings.Count; i++)
                                                     {
                                                         if (pdef.Name.ToUpper() == propertyMappings[i][0].ToUpper())
                                                         {
-                                                            nOutNm = i;
+                                                            mappingIndex = i;
                                                             break;
                                                         }
 
@@ -938,10 +938,10 @@ namespace Licensing
                                                     // Uses the same index search as in
                                                     // Find_automatic_PropertyData. An unmapped name
                                                     // gives -1, and the catch reports the property.
-                                                    bool b_1 = (propertyMappings[nOutNm][1].ToString() == Strings.csttTrue() || propertyMappings[nOutNm][1].ToString() == Strings.csttTrue1());
-                                                    bool b_2 = (propertyMappings[nOutNm][2].ToString() == Strings.csttTrue() || propertyMappings[nOutNm][2].ToString() == Strings.csttTrue1());
+                                                    bool b_1 = (propertyMappings[mappingIndex][1].ToString() == Strings.csttTrue() || propertyMappings[mappingIndex][1].ToString() == Strings.csttTrue1());
+                                                    bool b_2 = (propertyMappings[mappingIndex][2].ToString() == Strings.csttTrue() || propertyMappings[mappingIndex][2].ToString() == Strings.csttTrue1());
 
-                                                    if (!b_1 && b_2 && strVal == Strings.csttFormatdecimlblog())
+                                                    if (!b_1 && b_2 && columnType == Strings.csttFormatdecimlblog())
                                                     {
                                                         valueUnit = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.GetPropertyValueUnitExt(blockObject, paths[pathIndex].BlockReferencePath, propertyId, propIndex);
                                                         strValue = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.FormatValue(pdef.FormatId, valueUnit.UnitType, valueUnit.Value, status).ToString();
@@ -949,7 +949,7 @@ namespace Licensing
                                                     else
                                                     {
                                                         strValue = psDef.GetValue(pdef.Id, objId, ObjectIds1).ToString();
-                                                        strValue = UseLocalDecimalSeparator(strVal, strValue);
+                                                        strValue = UseLocalDecimalSeparator(columnType, strValue);
                                                     }
                                                 }
                                             }
@@ -992,15 +992,15 @@ namespace Licensing
         /// and each value is the second column split on '!' into file stem, table and column. It
         /// also rebuilds propertyMappings with the name and the third and fourth columns.
         /// </summary>
-        private Dictionary<string, string[]> find_table(string Strlevel, out bool add)
+        private Dictionary<string, string[]> find_table(string propertySetName, out bool add)
         {
             // propertyMappings is replaced on every call. Callers index it straight after the
             // call, so it must describe the same property set as the table that is returned.
             propertyMappings.Clear();
             Dictionary<string, string[]> table = new Dictionary<string, string[]>();
             add = false;
-            string[] lVstrings = new string[1] { null };
-            string strmessg = null;
+            string[] dataLink = new string[1] { null };
+            string propertyName = null;
             string strMpsr = null;
 
             if (_connectionKind == ConnectionKind.OleDb)                                                // Use OleDB 
@@ -1043,9 +1043,9 @@ namespace Licensing
                 OleDbTransaction trans = connection_1.BeginTransaction(IsolationLevel.ReadCommitted);
 
                 if (connection_1.Provider.Contains(Strings.csttJet4()))
-                    strMpsr = Strings.csttSelText() + Strlevel.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
+                    strMpsr = Strings.csttSelText() + propertySetName.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
                 else if (connection_1.Provider == Strings.csttAccess() || connection_1.Provider == Strings.csttAccess125())
-                    strMpsr = Strings.csttSelMemo() + Strlevel.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
+                    strMpsr = Strings.csttSelMemo() + propertySetName.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
 
                 OleDbCommand oleda_cmd = new OleDbCommand(strMpsr, connection_1, trans);
 
@@ -1059,21 +1059,21 @@ namespace Licensing
 
                         while (oleda_rec.Read())
                         {
-                            strmessg = oleda_rec[0].ToString();
-                            lVstrings = oleda_rec[1].ToString().Split('!');
+                            propertyName = oleda_rec[0].ToString();
+                            dataLink = oleda_rec[1].ToString().Split('!');
 
-                            string[] sdfg = new string[3];
-                            sdfg[0] = oleda_rec[0].ToString();
-                            sdfg[1] = oleda_rec[2].ToString();
-                            sdfg[2] = oleda_rec[3].ToString();
-                            propertyMappings.Add(sdfg);
+                            string[] mapping = new string[3];
+                            mapping[0] = oleda_rec[0].ToString();
+                            mapping[1] = oleda_rec[2].ToString();
+                            mapping[2] = oleda_rec[3].ToString();
+                            propertyMappings.Add(mapping);
 
                             // Only a three-part mapping is usable. Other entries are reported and
                             // left out of the table, but they are still added to propertyMappings.
-                            if (lVstrings.Length == 3)
-                                table.Add(strmessg, lVstrings);
+                            if (dataLink.Length == 3)
+                                table.Add(propertyName, dataLink);
                             else
-                                _db.Editor.WriteMessage(Strings.csttKeyattb() + strmessg + Strings.csttattbpropName());
+                                _db.Editor.WriteMessage(Strings.csttKeyattb() + propertyName + Strings.csttattbpropName());
                         }
                     }
                     oleda_rec.Close(); oleda_rec.Dispose();
@@ -1129,7 +1129,7 @@ namespace Licensing
 
                 OdbcTransaction trans = connection_odbc_1.BeginTransaction(IsolationLevel.ReadCommitted);
 
-                strMpsr = Strings.csttSelOdbc() + Strlevel.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
+                strMpsr = Strings.csttSelOdbc() + propertySetName.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
 
                 OdbcCommand oleda_cmd = new OdbcCommand(strMpsr, connection_odbc_1, trans);
 
@@ -1143,19 +1143,19 @@ namespace Licensing
 
                         while (oleda_rec.Read())
                         {
-                            strmessg = oleda_rec[0].ToString();
-                            lVstrings = oleda_rec[1].ToString().Split('!');
+                            propertyName = oleda_rec[0].ToString();
+                            dataLink = oleda_rec[1].ToString().Split('!');
 
-                            string[] sdfg = new string[3];
-                            sdfg[0] = oleda_rec[0].ToString();
-                            sdfg[1] = oleda_rec[2].ToString();
-                            sdfg[2] = oleda_rec[3].ToString();
-                            propertyMappings.Add(sdfg);
+                            string[] mapping = new string[3];
+                            mapping[0] = oleda_rec[0].ToString();
+                            mapping[1] = oleda_rec[2].ToString();
+                            mapping[2] = oleda_rec[3].ToString();
+                            propertyMappings.Add(mapping);
 
-                            if (lVstrings.Length == 3)
-                                table.Add(strmessg, lVstrings);
+                            if (dataLink.Length == 3)
+                                table.Add(propertyName, dataLink);
                             else
-                                _db.Editor.WriteMessage(Strings.csttKeyattb() + strmessg + Strings.csttattbpropName());
+                                _db.Editor.WriteMessage(Strings.csttKeyattb() + propertyName + Strings.csttattbpropName());
                         }
                     }
                     oleda_rec.Close(); oleda_rec.Dispose();
@@ -1200,13 +1200,13 @@ namespace Licensing
                     connection_2.Open();
                     OleDbTransaction trans = connection_2.BeginTransaction(IsolationLevel.ReadCommitted);
 
-                    string smoo = null;
+                    string SqlCmd = null;
                     if (connection_2.Provider.Contains(Strings.csttJet4()))
-                        smoo = Strings.csttSelectPropVal() + values[2] + Strings.csttFrmAtt() + values[1] + Strings.csttWhrHndNotLike() + handle + Strings.csttAndDwg() + _db.Name.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
+                        SqlCmd = Strings.csttSelectPropVal() + values[2] + Strings.csttFrmAtt() + values[1] + Strings.csttWhrHndNotLike() + handle + Strings.csttAndDwg() + _db.Name.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
                     else if (connection_2.Provider == Strings.csttAccess() || connection_2.Provider == Strings.csttAccess125())
-                        smoo = Strings.csttSelectPropValAcs() + values[2] + Strings.csttFrmAtt() + values[1] + Strings.csttWhrHndNotLike() + handle + Strings.csttAndDwg() + _db.Name.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
+                        SqlCmd = Strings.csttSelectPropValAcs() + values[2] + Strings.csttFrmAtt() + values[1] + Strings.csttWhrHndNotLike() + handle + Strings.csttAndDwg() + _db.Name.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
 
-                    OleDbCommand cmd = new OleDbCommand(smoo, connection_2, trans);
+                    OleDbCommand cmd = new OleDbCommand(SqlCmd, connection_2, trans);
 
                     try
                     {
@@ -1264,11 +1264,11 @@ namespace Licensing
                     connection_odbc_2 = AcaDbCommands.GetOdbcConnection(filename1);
 
                     OdbcTransaction trans = connection_odbc_2.BeginTransaction(IsolationLevel.ReadCommitted);
-                    String lslhtm = _db.Name;
+                    String drawingName = _db.Name;
                     // ODBC rows store the drawing name with path separators replaced, so the
                     // lookup must use that same form.
-                    lslhtm = lslhtm.Replace(Strings.csttPathSep(), Strings.csttNamNxt2());
-                    OdbcCommand cmd = new OdbcCommand(Strings.csttSelectPropValOdbc() + values[2] + Strings.csttFrmAttOdbc() + values[1] + Strings.csttWhrHndOdbc() + handle + Strings.csttAndDwg() + lslhtm.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost()
+                    drawingName = drawingName.Replace(Strings.csttPathSep(), Strings.csttNamNxt2());
+                    OdbcCommand cmd = new OdbcCommand(Strings.csttSelectPropValOdbc() + values[2] + Strings.csttFrmAttOdbc() + values[1] + Strings.csttWhrHndOdbc() + handle + Strings.csttAndDwg() + drawingName.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost()
                         , connection_odbc_2, trans);
 
                     try
@@ -1413,17 +1413,17 @@ namespace Licensing
                         connection_odbc_2 = AcaDbCommands.GetOdbcConnection(filename1);
 
                         
-                        string SqlCmd_uobc = Strings.csttupdateOdbc() + values[1] + Strings.csttUpdSetOdbc() + values[2] + Strings.csttwhereOdbc();
-                        OdbcCommand cmrr = new OdbcCommand(SqlCmd_uobc, connection_odbc_2);
+                        string SqlCmd = Strings.csttupdateOdbc() + values[1] + Strings.csttUpdSetOdbc() + values[2] + Strings.csttwhereOdbc();
+                        OdbcCommand cmrr = new OdbcCommand(SqlCmd, connection_odbc_2);
 
                         if (key) value = value.Replace(Strings.csttRule1(), Strings.csttStrPoint());
                         cmrr.Parameters.AddWithValue(Strings.csttWhrParVal(), value);
                         cmrr.Parameters.AddWithValue(Strings.csttWherPropSetNam(), handle);
-                        String lshm = _db.Name;
+                        String drawingName = _db.Name;
                         // ODBC keys drawings by their name with path separators replaced, so this
                         // must match the form used when the drawing was registered through ODBC.
-                        lshm = lshm.Replace(Strings.csttPathSep(), Strings.csttNamNxt());
-                        cmrr.Parameters.AddWithValue(Strings.csttWhereDwgNam(), lshm);
+                        drawingName = drawingName.Replace(Strings.csttPathSep(), Strings.csttNamNxt());
+                        cmrr.Parameters.AddWithValue(Strings.csttWhereDwgNam(), drawingName);
 
                         try
                         {
@@ -1432,15 +1432,15 @@ namespace Licensing
                                 // Runs only after the UPDATE touched at least one row. It reads
                                 // the whole target table and deletes every row whose columns after
                                 // the first repeat an earlier row.
-                                OdbcCommand com_no_null = new OdbcCommand(string.Format(Strings.csttsatusselectAll(), values[1]), connection_odbc_2);
-                                OdbcDataAdapter da1 = new OdbcDataAdapter(com_no_null);
+                                OdbcCommand selectAll = new OdbcCommand(string.Format(Strings.csttsatusselectAll(), values[1]), connection_odbc_2);
+                                OdbcDataAdapter da1 = new OdbcDataAdapter(selectAll);
                                 System.Data.DataTable dt1 = new System.Data.DataTable();
                                 da1.Fill(dt1);
 
-                                HashSet<string> hsnThm = new HashSet<string>();
-                                int isz = 0;
+                                HashSet<string> rowKeys = new HashSet<string>();
+                                int keyCount = 0;
 
-                                // isz holds the set size after the previous row. If adding this
+                                // keyCount is the set size after the previous row. If adding this
                                 // row's text leaves the size unchanged, the row is a duplicate. It
                                 // is then deleted by the value in its first column. For example,
                                 // rows (1,a,b), (2,a,b) build the same key, so row 2 is removed.
@@ -1448,40 +1448,40 @@ namespace Licensing
                                 // (3,ab,c) and (4,a,bc) stay apart.
                                 for (int i = 0; i < dt1.Rows.Count; i++)
                                 {
-                                    String strW = string.Empty;
-                                    for(int LineItem = 0; LineItem < dt1.Columns.Count; LineItem++)
+                                    String rowKey = string.Empty;
+                                    for(int column = 0; column < dt1.Columns.Count; column++)
                                     {
                                         // Column 0 is left out of the comparison, so rows that
                                         // differ only in that column count as duplicates.
-                                        if(LineItem != 0)
+                                        if(column != 0)
                                         {
-                                            object cell = dt1.Rows[i][LineItem];
-                                            strW += (cell is DBNull ? -1 : cell.ToString().Length) + ":" + cell;
+                                            object cell = dt1.Rows[i][column];
+                                            rowKey += (cell is DBNull ? -1 : cell.ToString().Length) + ":" + cell;
                                         }
                                     }
 
-                                    hsnThm.Add(strW);
+                                    rowKeys.Add(rowKey);
                                    
-                                    if (hsnThm.Count == isz)
+                                    if (rowKeys.Count == keyCount)
                                     {
-                                        OdbcCommand com_no_null1 = new OdbcCommand(string.Format(Strings.csttsatusdelete(), values[1]) + dt1.Rows[i][0].ToString(), connection_odbc_2);
-                                        com_no_null1.ExecuteNonQuery();
-                                        com_no_null1.Cancel();
-                                        com_no_null1.Dispose();
+                                        OdbcCommand deleteDuplicate = new OdbcCommand(string.Format(Strings.csttsatusdelete(), values[1]) + dt1.Rows[i][0].ToString(), connection_odbc_2);
+                                        deleteDuplicate.ExecuteNonQuery();
+                                        deleteDuplicate.Cancel();
+                                        deleteDuplicate.Dispose();
                                     }
                                     else
                                     {
-                                        isz = hsnThm.Count;
+                                        keyCount = rowKeys.Count;
                                     }
                                 }
 
-                                com_no_null.Cancel();
-                                com_no_null.Dispose();
+                                selectAll.Cancel();
+                                selectAll.Dispose();
                             }
                             else
                             {
-                                SqlCmd_uobc = Strings.csttinsertOdbc() + values[1] + Strings.csttvlEOdbc() + values[2] + Strings.csttvlValOdbc();
-                                cmrr.CommandText = SqlCmd_uobc;
+                                SqlCmd = Strings.csttinsertOdbc() + values[1] + Strings.csttvlEOdbc() + values[2] + Strings.csttvlValOdbc();
+                                cmrr.CommandText = SqlCmd;
                                 cmrr.ExecuteNonQuery();
                             }
 
@@ -1524,11 +1524,11 @@ namespace Licensing
             return add;
         }
 
-        private bool defined(string lpppiur)
+        private bool defined(string text)
         {
             bool result = false;
 
-            if (string.IsNullOrEmpty(lpppiur))
+            if (string.IsNullOrEmpty(text))
             {
                 result = false;
 
@@ -1640,19 +1640,19 @@ namespace Licensing
         /// </summary>
         private string GetColumnType(string PropertyName, string[] values)                  // Get the data type of the value column
         {
-            String SecondFcnFolder = _datalocation + Strings.csttPathSep();
+            String fileName = _datalocation + Strings.csttPathSep();
             string result = null;
-            SecondFcnFolder = SecondFcnFolder + values[0] + Strings.csttExtMDB();
-            if (System.IO.File.Exists(SecondFcnFolder))
+            fileName = fileName + values[0] + Strings.csttExtMDB();
+            if (System.IO.File.Exists(fileName))
             {
-                System.Data.DataSet AcaData = new System.Data.DataSet();
+                System.Data.DataSet dataSet = new System.Data.DataSet();
                 if (_connectionKind == ConnectionKind.OleDb)
                 {
                     // The connection is opened only when it is closed, so a connection left open
                     // by an earlier call is reused as it is.
                     if (connection_2.State == ConnectionState.Closed)
                     {
-                        connection_2.ConnectionString = Strings.OLEDBPvdr() + SecondFcnFolder;
+                        connection_2.ConnectionString = Strings.OLEDBPvdr() + fileName;
                         connection_2.Open();
                     }
                     string SqlCmd = null;
@@ -1660,17 +1660,17 @@ namespace Licensing
                         SqlCmd = Strings.csttsatusselect() + values[1] + Strings.csttWhereMustI();
                     else if (connection_2.Provider == Strings.csttAccess() || connection_2.Provider == Strings.csttAccess125())
                         SqlCmd = Strings.csttsatusselect2() + values[1] + Strings.csttWhereMustI();
-                    OleDbCommand AcadCommand = new OleDbCommand(SqlCmd, connection_2);
+                    OleDbCommand cmd = new OleDbCommand(SqlCmd, connection_2);
                     try
                     {
                         // The select is executed once here and again by the adapter fill. Only the
                         // adapter's result is used.
-                        AcadCommand.ExecuteNonQuery();
-                        OleDbDataAdapter AcaAdapter = new OleDbDataAdapter(AcadCommand);
-                        AcaAdapter.Fill(AcaData, Strings.csttsatusreport());
-                        foreach (System.Data.DataColumn HelperFcn in AcaData.Tables[Strings.csttsatusreport()].Columns)
+                        cmd.ExecuteNonQuery();
+                        OleDbDataAdapter adapter = new OleDbDataAdapter(cmd);
+                        adapter.Fill(dataSet, Strings.csttsatusreport());
+                        foreach (System.Data.DataColumn column in dataSet.Tables[Strings.csttsatusreport()].Columns)
                         {
-                            if (HelperFcn.ColumnName == values[2]) result = HelperFcn.DataType.ToString();
+                            if (column.ColumnName == values[2]) result = column.DataType.ToString();
                         }
                     }
                     finally
@@ -1684,18 +1684,18 @@ namespace Licensing
                 {
                     if (connection_odbc_2.State == ConnectionState.Closed)
                     {
-                        connection_odbc_2 = AcaDbCommands.GetOdbcConnection(SecondFcnFolder);
+                        connection_odbc_2 = AcaDbCommands.GetOdbcConnection(fileName);
                     }
-                    OdbcCommand nCmdos = new OdbcCommand(Strings.csttsatusselectGm() + values[1] + Strings.csttsatusselectMm(),
+                    OdbcCommand cmd = new OdbcCommand(Strings.csttsatusselectGm() + values[1] + Strings.csttsatusselectMm(),
                         connection_odbc_2);
                     try
                     {
-                        nCmdos.ExecuteNonQuery();
-                        OdbcDataAdapter nAdaps = new OdbcDataAdapter(nCmdos);
-                        nAdaps.Fill(AcaData, Strings.csttsatusreport());
-                        foreach (System.Data.DataColumn colAS in AcaData.Tables[Strings.csttsatusreport()].Columns)
+                        cmd.ExecuteNonQuery();
+                        OdbcDataAdapter adapter = new OdbcDataAdapter(cmd);
+                        adapter.Fill(dataSet, Strings.csttsatusreport());
+                        foreach (System.Data.DataColumn column in dataSet.Tables[Strings.csttsatusreport()].Columns)
                         {
-                            if (colAS.ColumnName == values[2]) result = colAS.DataType.ToString();
+                            if (column.ColumnName == values[2]) result = column.DataType.ToString();
                         }
                     }
                     finally
@@ -1761,9 +1761,9 @@ namespace Licensing
             if (_connectionKind == ConnectionKind.Odbc)
             {
                 OdbcTransaction trans = connection_odbc_1.BeginTransaction(IsolationLevel.ReadCommitted);
-                string lineitem = _db.Name;
-                lineitem = lineitem.Replace(Strings.csttPathSep(), Strings.csttNamNxt());
-                OdbcCommand cmd = new OdbcCommand(Strings.csttsatustable() + lineitem.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost(), connection_odbc_1, trans);
+                string drawingName = _db.Name;
+                drawingName = drawingName.Replace(Strings.csttPathSep(), Strings.csttNamNxt());
+                OdbcCommand cmd = new OdbcCommand(Strings.csttsatustable() + drawingName.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost(), connection_odbc_1, trans);
 
                 try
                 {
@@ -1805,16 +1805,16 @@ namespace Licensing
         public bool RegisterDocument()                                                      // Register the current drawing in the selected dataset
         {
             bool result = false;
-            string sinhfu = GetDataFolder() + Strings.csttPathSep() + DataSourceName + Strings.csttExtMDB();
+            string dataSourceFile = GetDataFolder() + Strings.csttPathSep() + DataSourceName + Strings.csttExtMDB();
             _db.Editor.WriteMessage(Strings.csttData() + _datalocation + Strings.csttNamEnter());
-            if (System.IO.File.Exists(sinhfu))
+            if (System.IO.File.Exists(dataSourceFile))
             {
                 // This is reset so that a failed open does not leave the kind from an earlier
                 // call.
                 _connectionKind = ConnectionKind.None;
                 try
                 {
-                    connection_1.ConnectionString = Strings.OLEDBPvdr() + sinhfu;
+                    connection_1.ConnectionString = Strings.OLEDBPvdr() + dataSourceFile;
                     connection_1.Open();
                     _connectionKind = ConnectionKind.OleDb;
                 }
@@ -1822,7 +1822,7 @@ namespace Licensing
                 {
                     try
                     {
-                        connection_odbc_1 = AcaDbCommands.GetOdbcConnection(sinhfu);
+                        connection_odbc_1 = AcaDbCommands.GetOdbcConnection(dataSourceFile);
                         _connectionKind = ConnectionKind.Odbc;
                     }
                     catch (Exception)
@@ -1903,9 +1903,9 @@ namespace Licensing
                 {
                     _db.Editor.WriteMessage(Strings.csttvaldd() + connection_odbc_1.DataSource + Strings.csttNamDB() + connection_odbc_1.Database + Strings.csttNamEnter());
                     OdbcTransaction trans = connection_odbc_1.BeginTransaction(IsolationLevel.ReadCommitted);
-                    string lineitem = _db.Name;
-                    lineitem = lineitem.Replace(Strings.csttPathSep(), Strings.csttNamNxt());
-                    string SqlCmd = Strings.csttsatustable() + lineitem.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
+                    string drawingName = _db.Name;
+                    drawingName = drawingName.Replace(Strings.csttPathSep(), Strings.csttNamNxt());
+                    string SqlCmd = Strings.csttsatustable() + drawingName.Replace(Strings.csttApost(), Strings.csttApostDouble()) + Strings.csttApost();
                     OdbcCommand cmd = new OdbcCommand(SqlCmd, connection_odbc_1, trans);
 
                     try
