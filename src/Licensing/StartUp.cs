@@ -95,18 +95,18 @@ namespace FENROTOR.AcaDbXMgd
 
             // The whole file is read. The connection string is everything from the marker onward,
             // and anything before the marker is ignored.
-            string text = File.ReadAllText(sourceName);
-            int num = text.IndexOf(ca.Strings.E());
-            string text2 = ca.Strings.e();
-            if (num >= 0)
+            string contents = File.ReadAllText(sourceName);
+            int markerIndex = contents.IndexOf(ca.Strings.E());
+            string connectionString = ca.Strings.e();
+            if (markerIndex >= 0)
             {
-                text2 = text.Substring(num); 
-                // Both substrings are replaced by the same value that text2 starts with.
-                text2 = text2.Replace(ca.Strings.F(), ca.Strings.e());
-                text2 = text2.Replace(ca.Strings.f(), ca.Strings.e());
+                connectionString = contents.Substring(markerIndex); 
+                // Both substrings are replaced by the same value that connectionString starts with.
+                connectionString = connectionString.Replace(ca.Strings.F(), ca.Strings.e());
+                connectionString = connectionString.Replace(ca.Strings.f(), ca.Strings.e());
                 OdbcConnection odbcConnection = new OdbcConnection
                 {
-                    ConnectionString = text2
+                    ConnectionString = connectionString
                 };
                 // The connection is returned open, and the caller must close or dispose it. When
                 // the marker is absent the method returns null instead, so callers must check for

@@ -118,10 +118,10 @@ public class acDbSettings : Form
 			{
 				section = Autodesk.AutoCAD.ApplicationServices.Core.Application.UserConfigurationManager.OpenCurrentProfile();
 				section2 = section.OpenSubsection(Strings.M());
-				string text3 = section2.ReadProperty(Strings.m(), text).ToString();
-				if (Directory.Exists(text3))
+				string profileFolder = section2.ReadProperty(Strings.m(), text).ToString();
+				if (Directory.Exists(profileFolder))
 				{
-					text = text3;
+					text = profileFolder;
 				}
 				section2.Close();
 			}
@@ -138,8 +138,8 @@ public class acDbSettings : Form
 			// The full database path is the folder, the text box name and a fixed extension. The
 			// connection attempts below still run when this file is missing; only the messages
 			// differ.
-			string text4 = text + Strings.o() + dataSourceTextBox.Text + Strings.P();
-			if (File.Exists(text4))
+			string dataLinkFile = text + Strings.o() + dataSourceTextBox.Text + Strings.P();
+			if (File.Exists(dataLinkFile))
 			{
 				sourceName = dataSourceTextBox.Text;
 				errorProvider.SetError(dataSourceTextBox, Strings.e());
@@ -155,7 +155,7 @@ public class acDbSettings : Form
 			{
 				// The OLE DB connection is tried first. If it fails to open, the connection is set
 				// to null and the ODBC branch below handles the same file instead.
-				dbConnection = new OleDbConnection(Strings.R() + text4);
+				dbConnection = new OleDbConnection(Strings.R() + dataLinkFile);
 				dbConnection.Open();
 			}
 			catch (Exception ex)
@@ -197,29 +197,29 @@ public class acDbSettings : Form
 					if (array[0] != dataSourceTextBox.Text)
 					{
 						array[0] = dataSourceTextBox.Text;
-						string text5 = Strings.e();
+						string dataLink = Strings.e();
 						for (int j = 0; j < array.Length; j++)
 						{
 							if (j != array.Length - 1)
 							{
-								text5 = text5 + array[j] + Strings.V();
+								dataLink = dataLink + array[j] + Strings.V();
 							}
 							else
 							{
-								text5 += array[j];
+								dataLink += array[j];
 							}
 						}
-						dataTable.Rows[i][Strings.v()] = text5;
+						dataTable.Rows[i][Strings.v()] = dataLink;
 						if (oleDbConnection.Provider.Contains(Strings.s()))
 						{
 							// Each value spliced into the update has one quote token replaced by
 							// another before concatenation. The second and third columns identify
 							// the row being updated.
-							oleDbCommand.CommandText = Strings.W() + text5.Replace(Strings.X(), Strings.x()) + Strings.w() + dataTable.Rows[i][1].ToString().Replace(Strings.X(), Strings.x()) + Strings.Y() + dataTable.Rows[i][2].ToString().Replace(Strings.X(), Strings.x()) + Strings.X();
+							oleDbCommand.CommandText = Strings.W() + dataLink.Replace(Strings.X(), Strings.x()) + Strings.w() + dataTable.Rows[i][1].ToString().Replace(Strings.X(), Strings.x()) + Strings.Y() + dataTable.Rows[i][2].ToString().Replace(Strings.X(), Strings.x()) + Strings.X();
 						}
 						else if (oleDbConnection.Provider == Strings.t() || oleDbConnection.Provider == Strings.U())
 						{
-							oleDbCommand.CommandText = Strings.y() + text5.Replace(Strings.X(), Strings.x()) + Strings.w() + dataTable.Rows[i][1].ToString().Replace(Strings.X(), Strings.x()) + Strings.Y() + dataTable.Rows[i][2].ToString().Replace(Strings.X(), Strings.x()) + Strings.X();
+							oleDbCommand.CommandText = Strings.y() + dataLink.Replace(Strings.X(), Strings.x()) + Strings.w() + dataTable.Rows[i][1].ToString().Replace(Strings.X(), Strings.x()) + Strings.Y() + dataTable.Rows[i][2].ToString().Replace(Strings.X(), Strings.x()) + Strings.X();
 						}
 						try
 						{
@@ -227,9 +227,9 @@ public class acDbSettings : Form
 						}
 						catch (Exception)
 						{
-							string text6 = Strings.Z() + dataSourceTextBox.Text + Strings.z() + text;
-							errorProvider.SetError(dataSourceTextBox, text6);
-							MessageBox.Show(text6, caption, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+							string message = Strings.Z() + dataSourceTextBox.Text + Strings.z() + text;
+							errorProvider.SetError(dataSourceTextBox, message);
+							MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Hand);
 							// The first failed update stops the whole loop, so later rows keep
 							// their old prefix while earlier rows stay changed.
 							break;
@@ -245,7 +245,7 @@ public class acDbSettings : Form
 				{
 					// The ODBC fallback connects to the same computed path; any exception is
 					// treated as no connection.
-					dbConnection = AcaDbCommands.GetOdbcConnection(text4);
+					dbConnection = AcaDbCommands.GetOdbcConnection(dataLinkFile);
 					odbcConnection = dbConnection as OdbcConnection;
 				}
 				catch
@@ -272,24 +272,24 @@ public class acDbSettings : Form
 						if (array2[0] != dataSourceTextBox.Text)
 						{
 							array2[0] = dataSourceTextBox.Text;
-							string text7 = Strings.e();
+							string dataLink = Strings.e();
 							for (int l = 0; l < array2.Length; l++)
 							{
 								if (l != array2.Length - 1)
 								{
-									text7 = text7 + array2[l] + Strings.V();
+									dataLink = dataLink + array2[l] + Strings.V();
 								}
 								else
 								{
-									text7 += array2[l];
+									dataLink += array2[l];
 								}
 							}
-							dataTable.Rows[k][Strings.v()] = text7;
+							dataTable.Rows[k][Strings.v()] = dataLink;
 							try
 							{
 								// Unlike the OLE DB branch, a failed update here only shows a
 								// message and the loop moves on to the next row.
-								odbcCommand.CommandText = Strings.aB() + text7.Replace(Strings.X(), Strings.x()) + Strings.ab() + dataTable.Rows[k][1].ToString().Replace(Strings.X(), Strings.x()) + Strings.aC() + dataTable.Rows[k][2].ToString().Replace(Strings.X(), Strings.x()) + Strings.X();
+								odbcCommand.CommandText = Strings.aB() + dataLink.Replace(Strings.X(), Strings.x()) + Strings.ab() + dataTable.Rows[k][1].ToString().Replace(Strings.X(), Strings.x()) + Strings.aC() + dataTable.Rows[k][2].ToString().Replace(Strings.X(), Strings.x()) + Strings.X();
 								odbcCommand.ExecuteNonQuery();
 							}
 							catch
@@ -325,23 +325,23 @@ public class acDbSettings : Form
 	{
 		string text = HostApplicationServices.Current.RoamableRootFolder;
 		text += Strings.l();
-		string text2 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+		string pluginFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 		// Two support files from the folder above the add-in assembly are copied into the default
 		// folder. With overwrite off, existing copies are kept and any copy error is ignored.
-		string text3 = Path.Combine(Path.GetDirectoryName(text2), Strings.aD());
+		string supportFile = Path.Combine(Path.GetDirectoryName(pluginFolder), Strings.aD());
 		try
 		{
-			string destFileName = Path.Combine(text, Path.GetFileName(text3));
-			File.Copy(text3, destFileName, overwrite: false);
+			string destFileName = Path.Combine(text, Path.GetFileName(supportFile));
+			File.Copy(supportFile, destFileName, overwrite: false);
 		}
 		catch
 		{
 		}
-		text3 = Path.Combine(Path.GetDirectoryName(text2), Strings.ad());
+		supportFile = Path.Combine(Path.GetDirectoryName(pluginFolder), Strings.ad());
 		try
 		{
-			string destFileName2 = Path.Combine(text, Path.GetFileName(text3));
-			File.Copy(text3, destFileName2, overwrite: false);
+			string destFileName2 = Path.Combine(text, Path.GetFileName(supportFile));
+			File.Copy(supportFile, destFileName2, overwrite: false);
 		}
 		catch
 		{
