@@ -380,7 +380,6 @@ public class acDbSettings : Form
 			sourceName = Path.GetFileNameWithoutExtension(openFileDialog.FileName);
 			dataSourceTextBox.Text = sourceName;
 			DataSourceName = sourceName;
-			DataSourceName = sourceName;
 			try
 			{
 				string destFileName3 = Path.Combine(text, Path.GetFileName(openFileDialog.FileName));
