@@ -459,7 +459,7 @@ namespace Licensing
 
                         pSetDefId = dictpropertySetdefs.GetAt(strProsetName);                           // Get de object_id for the PropertySetName from dictPropDef
 
-                        propSetdefn = (Autodesk.Aec.PropertyData.DatabaseServices.PropertySetDefinition)trans.GetObject(pSetDefId, OpenMode.ForRead, false) as Autodesk.Aec.PropertyData.DatabaseServices.PropertySetDefinition;
+                        propSetdefn = (Autodesk.Aec.PropertyData.DatabaseServices.PropertySetDefinition)trans.GetObject(pSetDefId, OpenMode.ForRead, false);
 
                         bool first = false;
                         Dictionary<string, string[]> table = find_table(strProsetName, out first);      // Get the list of PropertySetDefinition from the PropertySetDef 
@@ -471,7 +471,7 @@ namespace Licensing
                             {
                                 // Property sets whose name contains this marker are never written
                                 // to in this direction.
-                                if (strProsetName.ToString().Contains(Strings.csttShEntity()) == false)      // avoid the blocks what cannot update
+                                if (strProsetName.Contains(Strings.csttShEntity()) == false)                 // avoid the blocks what cannot update
                                 {
                                     // Handles are stored in the data table as hexadecimal text.
                                     // For example, "1A3" parses to 419, which is turned back into
@@ -685,18 +685,18 @@ namespace Licensing
                                                 }
                                                 // Both flags count as true when they equal either of
                                                 // the two accepted true texts.
-                                                bool b_1 = (propertyMappings[mappingIndex][1].ToString() == Strings.csttTrue() || propertyMappings[mappingIndex][1].ToString() == Strings.csttTrue1());
-                                                bool b_2 = (propertyMappings[mappingIndex][2].ToString() == Strings.csttTrue() || propertyMappings[mappingIndex][2].ToString() == Strings.csttTrue1());
+                                                bool fullDecimals = (propertyMappings[mappingIndex][1] == Strings.csttTrue() || propertyMappings[mappingIndex][1] == Strings.csttTrue1());
+                                                bool useFormat = (propertyMappings[mappingIndex][2] == Strings.csttTrue() || propertyMappings[mappingIndex][2] == Strings.csttTrue1());
                                                 if (pdef.Automatic == true)
                                                 {
                                                     ObjectIdCollection ObjectIds1 = new ObjectIdCollection();
-                                                    if (b_1 && b_2)
+                                                    if (fullDecimals && useFormat)
                                                     {
                                                         strval = propSetDefForEl.GetValue(pdef.Id, dBObjectId, ObjectIds1).ToString();
                                                         strval = UseLocalDecimalSeparator(columnType, strval);
                                                     }
 
-                                                    else if (!b_1 && b_2 && columnType == Strings.csttFormatdecimlblog())
+                                                    else if (!fullDecimals && useFormat && columnType == Strings.csttFormatdecimlblog())
                                                     {
                                                         // An automatic value with a decimal part is split
                                                         // into its whole number and a quarter-fraction text.
@@ -725,11 +725,11 @@ namespace Licensing
                                                 {
                                                     string strval_1 = PropSetElem.GetAt(pdef.Id).ToString();
                                                     strval_1 = UseLocalDecimalSeparator(columnType, strval_1);
-                                                    if (b_1 && b_2)
+                                                    if (fullDecimals && useFormat)
                                                     {
                                                         strval = strval_1;
                                                     }
-                                                    else if (!b_1 && b_2 && columnType == Strings.csttFormatdecimlblog())
+                                                    else if (!fullDecimals && useFormat && columnType == Strings.csttFormatdecimlblog())
                                                     {
                                                         // For a manual value with the decimal format,
                                                         // everything from the first point onward is dropped.
@@ -760,7 +760,7 @@ namespace Licensing
                                             }
                                             catch
                                             {
-                                                _db.Editor.WriteMessage(Strings.csttex_pdef_1() + ((Autodesk.Aec.DatabaseServices.DictionaryRecord)propSetDefForEl).Name + Strings.csttex_pdef_2() + pdef.Name + Strings.csttex_pdef_3());
+                                                _db.Editor.WriteMessage(Strings.csttex_pdef_1() + propSetDefForEl.Name + Strings.csttex_pdef_2() + pdef.Name + Strings.csttex_pdef_3());
                                             }
 
                                             // If the write threw before add was set, add keeps its
@@ -881,7 +881,7 @@ namespace Licensing
                             propSetdefn = trans.GetObject(propSetDefId, OpenMode.ForRead, false) as PropertySetDefinition;
                             PropertySetDefinition psDef = PropertySetEl.PropertySetDefinition.GetObject(OpenMode.ForRead, false) as PropertySetDefinition;
                             bool first = false;
-                            table = find_table(((Autodesk.Aec.DatabaseServices.DictionaryRecord)propSetdefn).Name, out first);   // get the list of values of properties
+                            table = find_table(propSetdefn.Name, out first);                                                 // get the list of values of properties
                             DBObject blockObject = trans.GetObject(objId, OpenMode.ForRead);
                             Autodesk.Aec.DatabaseServices.ObjectIdAndBlockReferencePathCollection paths = new Autodesk.Aec.DatabaseServices.ObjectIdAndBlockReferencePathCollection();
                             // The path contains only the reference itself. It is what
@@ -903,7 +903,7 @@ namespace Licensing
 
                                         try
                                         {
-                                            string strPropName = ((Autodesk.Aec.DatabaseServices.DictionaryRecord)psDef).Name + Strings.csttPropSep() + pdef.Name;
+                                            string strPropName = psDef.Name + Strings.csttPropSep() + pdef.Name;
                                             if (pdef.Automatic)
                                             {
                                                 string columnType = GetColumnType(pdef.Name, values);
@@ -938,10 +938,10 @@ namespace Licensing
                                                     // Uses the same index search as in
                                                     // Find_automatic_PropertyData. An unmapped name
                                                     // gives -1, and the catch reports the property.
-                                                    bool b_1 = (propertyMappings[mappingIndex][1].ToString() == Strings.csttTrue() || propertyMappings[mappingIndex][1].ToString() == Strings.csttTrue1());
-                                                    bool b_2 = (propertyMappings[mappingIndex][2].ToString() == Strings.csttTrue() || propertyMappings[mappingIndex][2].ToString() == Strings.csttTrue1());
+                                                    bool fullDecimals = (propertyMappings[mappingIndex][1] == Strings.csttTrue() || propertyMappings[mappingIndex][1] == Strings.csttTrue1());
+                                                    bool useFormat = (propertyMappings[mappingIndex][2] == Strings.csttTrue() || propertyMappings[mappingIndex][2] == Strings.csttTrue1());
 
-                                                    if (!b_1 && b_2 && columnType == Strings.csttFormatdecimlblog())
+                                                    if (!fullDecimals && useFormat && columnType == Strings.csttFormatdecimlblog())
                                                     {
                                                         valueUnit = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.GetPropertyValueUnitExt(blockObject, paths[pathIndex].BlockReferencePath, propertyId, propIndex);
                                                         strValue = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataServices.FormatValue(pdef.FormatId, valueUnit.UnitType, valueUnit.Value, status).ToString();
@@ -964,7 +964,7 @@ namespace Licensing
                                         }
                                         catch
                                         {
-                                            _db.Editor.WriteMessage(Strings.csttex_pdef_1() + ((Autodesk.Aec.DatabaseServices.DictionaryRecord)psDef).Name + Strings.csttex_pdef_2() + pdef.Name + Strings.csttex_pdef_3());
+                                            _db.Editor.WriteMessage(Strings.csttex_pdef_1() + psDef.Name + Strings.csttex_pdef_2() + pdef.Name + Strings.csttex_pdef_3());
                                         }                                      
 
                                         // loop1 false means the write failed, so the property is
