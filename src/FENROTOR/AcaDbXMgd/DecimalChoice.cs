@@ -27,10 +27,10 @@ public class DecimalChoice : Form
 
 	private void OkButton_Click(object sender, EventArgs e)
 	{
-		int num = 0;
+		int decimalCode = 0;
 		if (!string.IsNullOrEmpty(formatComboBox.Text))
 		{
-			List<int> list = new List<int>();
+			List<int> ids = new List<int>();
 			OleDbConnection oleDbConnection = null;
 			OdbcConnection odbcConnection = null;
 			try
@@ -74,26 +74,26 @@ public class DecimalChoice : Form
 				{
 					// Each row's id column must parse as an int, or int.Parse throws and nothing
 					// is written.
-					list.Add(int.Parse(oleDbDataReader[Strings.am()].ToString()));
+					ids.Add(int.Parse(oleDbDataReader[Strings.am()].ToString()));
 				}
 				oleDbDataReader.Close();
 				// 0 and 1 are the stored format codes for the two combo entries. Any other typed
 				// text keeps 0.
 				if (!string.IsNullOrEmpty(formatComboBox.Text) && formatComboBox.Text == Strings.aN())
 				{
-					num = 0;
+					decimalCode = 0;
 				}
 				else if (!string.IsNullOrEmpty(formatComboBox.Text) && formatComboBox.Text == Strings.an())
 				{
-					num = 1;
+					decimalCode = 1;
 				}
-				for (int i = 0; i < list.Count; i++)
+				for (int i = 0; i < ids.Count; i++)
 				{
 					string text = null;
 					// The same update statement, which embeds no row id, is run once per collected
 					// row, so it has to apply the code to every record; the loop count only
 					// reflects how many rows exist.
-					text = ((!oleDbConnection.Provider.Contains(Strings.s())) ? ((oleDbConnection.Provider != Strings.t() && oleDbConnection.Provider != Strings.U()) ? null : (Strings.aP() + num + Strings.ao())) : (Strings.aO() + num + Strings.ao()));
+					text = ((!oleDbConnection.Provider.Contains(Strings.s())) ? ((oleDbConnection.Provider != Strings.t() && oleDbConnection.Provider != Strings.U()) ? null : (Strings.aP() + decimalCode + Strings.ao())) : (Strings.aO() + decimalCode + Strings.ao()));
 					new OleDbCommand(text, oleDbConnection).ExecuteNonQuery();
 				}
 				oleDbConnection.Close();
@@ -117,20 +117,20 @@ public class DecimalChoice : Form
 				OdbcDataReader odbcDataReader = odbcCommand.ExecuteReader();
 				while (odbcDataReader.Read())
 				{
-					list.Add(int.Parse(odbcDataReader[Strings.am()].ToString()));
+					ids.Add(int.Parse(odbcDataReader[Strings.am()].ToString()));
 				}
 				odbcDataReader.Close();
 				if (!string.IsNullOrEmpty(formatComboBox.Text) && formatComboBox.Text == Strings.aN())
 				{
-					num = 0;
+					decimalCode = 0;
 				}
 				else if (!string.IsNullOrEmpty(formatComboBox.Text) && formatComboBox.Text == Strings.an())
 				{
-					num = 1;
+					decimalCode = 1;
 				}
-				for (int j = 0; j < list.Count; j++)
+				for (int j = 0; j < ids.Count; j++)
 				{
-					new OdbcCommand(Strings.aO() + num + Strings.ao(), odbcConnection).ExecuteNonQuery();
+					new OdbcCommand(Strings.aO() + decimalCode + Strings.ao(), odbcConnection).ExecuteNonQuery();
 				}
 				odbcConnection.Close();
 				if (Convert.ToString(formatComboBox.SelectedItem) == Strings.ap())
